@@ -1,0 +1,14 @@
+using Shared.Client.Resources;
+
+namespace Shared.Client.Logic.Components.Controller {
+    public static class ControllerOtp {
+        public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isGlobal) {
+            var errorMessage = DisplayMessages.InvalidOtp;
+            if(!isGlobal)
+                errorMessage = DisplayMessages.InternalError;
+            else if (isPush || isFIDO2)
+                errorMessage = DisplayMessages.AdditionalAuthenticationFailed;
+            return errorMessage;
+        }
+    }
+}

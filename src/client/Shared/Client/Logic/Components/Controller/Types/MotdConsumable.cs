@@ -1,0 +1,17 @@
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+
+namespace Shared.Client.Logic.Components.Controller.Types {
+    public class MotdConsumable : IConsumable {
+        public MotdConsumable(string message) {
+            Message = message;
+        }
+
+        public static MotdConsumable GetFullScreen(string message) {
+            return new MotdConsumable(message) { ShowFullscreen = true };
+        }
+
+        public string Message { get; }
+
+        public bool ShowFullscreen { get; private init; }
+    }
+}
