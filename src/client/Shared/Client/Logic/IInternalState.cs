@@ -1,0 +1,9 @@
+using Time = Shared.Base.Types.Time;
+
+namespace Shared.Client.Logic;
+
+public interface IInternalState
+{
+    void Process(Time currentTime);
+    bool DoTransition(IInternalState newState);
+}

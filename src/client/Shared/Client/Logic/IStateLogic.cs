@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic;
+
+public interface IStateLogic
+{
+    void PrepareState(IInternalState state);
+    void DiscardState(IInternalState state);
+}
