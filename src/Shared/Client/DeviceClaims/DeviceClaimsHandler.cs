@@ -9,6 +9,7 @@ using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Spa;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Extensions;

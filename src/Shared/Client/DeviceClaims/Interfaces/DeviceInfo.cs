@@ -1,0 +1,3 @@
+namespace Shared.Client.DeviceClaims.Interfaces;
+
+public record DeviceInfo(string DeviceId);

@@ -1,0 +1,3 @@
+namespace Shared.Client.DeviceClaims;
+
+public record Os(string Name, string Version);

@@ -1,0 +1,13 @@
+using System.Text.Json.Nodes;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+/// The profiles an administrator configures through the Controller.
+public class ProfileSettingsContract
+{
+    public bool ControlledByAdmin { get; set; }
+    public bool Force { get; set; }
+    public List<JsonObject> Profiles { get; set; } = new();
+
+    public override string ToString() => $"ControlledByAdmin: {ControlledByAdmin}, Force: {Force}, Profiles: {Profiles.Count}";
+}

@@ -1,0 +1,7 @@
+// Namespaces that first-commit files import and that hold nothing of their own yet.
+namespace Shared.Web { }
+namespace Shared.Client.Ssl { }
+namespace Shared.TransferObjects.Beans { }
+namespace Shared.Communication.Hypertext { }
+namespace Shared.Utility.OsHandling { }
+namespace Shared.Client.Logic.Factory { }

@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Exceptions;
+
+public class InvalidClaimsTokenException(string message) : Exception(message);

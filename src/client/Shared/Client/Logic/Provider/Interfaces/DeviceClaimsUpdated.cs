@@ -1,0 +1,5 @@
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.Provider.Interfaces;
+
+public delegate void DeviceClaimsUpdated(DeviceClaimsToken deviceClaimsToken);
