@@ -1,4 +1,5 @@
 using Shared.Client.Logic.Components.Ui.Interfaces;
+using Action = Shared.Client.Logic.Components.Ui.Actions.Action;
 
 namespace Shared.Client.Logic.Components.Ui
 {

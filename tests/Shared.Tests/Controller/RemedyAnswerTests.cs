@@ -1,0 +1,45 @@
+using Collective;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Resources;
+using Shared.Ssl.Exceptions;
+using Xunit;
+
+namespace Shared.Tests.Controller;
+
+public class RemedyAnswerTests(CollectiveFixture collective) : IClassFixture<CollectiveFixture>
+{
+    [Fact]
+    public void OtpAndPasswordAnswersGetANewClaimsToken()
+    {
+        using var client = new ControllerClient();
+        var loginData = client.Initialize(collective.ControllerUrl, collective.Server.CaFingerprint, "local", "alice", "alice-password");
+        client.LoginApi.Login(loginData, new AuthenticationDisplayMessages());
+        var remedy = new RemedyProperties("mfa", Guid.NewGuid(), "MFA");
+
+        var signedIn = client.TokenProvider.ClaimsToken!.Info.TokenId;
+        Assert.Throws<ErrorMessageException>(() =>
+            client.ControllerApi.ValidateOtp(loginData.IdentityProvider, new OtpRequestInformation(remedy) { Otp = "000000" }, () => false));
+        Assert.Equal(signedIn, client.TokenProvider.ClaimsToken!.Info.TokenId);
+
+        client.ControllerApi.ValidateOtp(loginData.IdentityProvider, new OtpRequestInformation(remedy) { Otp = "123456" }, () => false);
+        var afterOtp = client.TokenProvider.ClaimsToken!.Info.TokenId;
+        Assert.NotEqual(signedIn, afterOtp);
+
+        Assert.False(client.ControllerApi.ValidateEnterPassword(new EnterPasswordInfo(remedy) { Password = "wrong" }, out var error));
+        Assert.Equal(DisplayMessages.InvalidPassword, error.Message);
+        Assert.True(client.ControllerApi.ValidateEnterPassword(new EnterPasswordInfo(remedy) { Password = "alice-password" }, out _));
+        Assert.NotEqual(afterOtp, client.TokenProvider.ClaimsToken!.Info.TokenId);
+    }
+
+    [Fact]
+    public async Task AControllerWhoseCertificateIsNotFromThePinnedCaIsRefused()
+    {
+        await using var impostor = await CollectiveServer.StartAsync(CollectiveConfig.Parse(CollectiveFixture.Config));
+        using var client = new ControllerClient();
+
+        client.ControllerApi.Initialize(new(impostor.ControllerUrl), collective.Server.CaCertificate);
+
+        Assert.True(Assert.Throws<CertificateInvalidException>(() => client.ControllerApi.FetchIdentityProviderByName("local")).CA);
+    }
+}
