@@ -59,11 +59,11 @@ public sealed class ControllerClient : IDisposable
         var appConfiguration = new AppConfiguration(settings, SecureStorage, new NullPlatformTools(),
             new SystemInformationProvider(DataFolder), new OnDemandClaimProvider(), new DeviceScriptHandler(settings.ScriptsPath!));
         CertificateProvider = new CertificateProvider(SecureStorage, TokenProvider);
-        DeviceClaimsHandler deviceClaimsHandler = scriptsAllowed
+        DeviceClaimsHandler = scriptsAllowed
             ? new ScriptsAllowedDeviceClaimsHandler(Setup, appConfiguration)
             : new DeviceClaimsHandler(Setup, appConfiguration, ClientType.Connector);
         ControllerApi = new ControllerApi(SecureStorage, appConfiguration.SystemInformationProvider, CertificateProvider,
-            TokenProvider, Setup, deviceClaimsHandler, new OverrideSrcIpProvider(), 10);
+            TokenProvider, Setup, DeviceClaimsHandler, new OverrideSrcIpProvider(), 10);
         LoginApi = new ControllerLoginApi(ControllerApi, CertificateProvider, SecureStorage, TokenProvider, false);
     }
 
@@ -72,6 +72,7 @@ public sealed class ControllerClient : IDisposable
     public Setup Setup { get; } = new();
     public TokenProvider TokenProvider { get; } = new();
     public CertificateProvider CertificateProvider { get; }
+    public DeviceClaimsHandler DeviceClaimsHandler { get; }
     public ControllerApi ControllerApi { get; }
     public ControllerLoginApi LoginApi { get; }
 
@@ -84,6 +85,19 @@ public sealed class ControllerClient : IDisposable
     }
 
     public void Dispose() => Directory.Delete(DataFolder, true);
+
+    /// Waits until the condition holds, as the logic thread would find it on a later tick.
+    public static void Eventually(Func<bool> condition, System.Action? tick = null)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            tick?.Invoke();
+            if (condition()) return;
+            Assert.True(DateTime.UtcNow < deadline, "The condition did not come true in time.");
+            Thread.Sleep(20);
+        }
+    }
 
     /// The program refuses scripts to an elevated process, and tests run as root in CI.
     private sealed class ScriptsAllowedDeviceClaimsHandler(Setup setup, AppConfiguration configuration)

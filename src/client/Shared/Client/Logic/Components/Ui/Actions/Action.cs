@@ -26,6 +26,8 @@ public abstract class Action : IAction
 
     protected void Cancel() => SetState(ActionState.Canceled);
 
+    protected void Complete() => SetState(ActionState.Completed);
+
     private void SetState(ActionState state)
     {
         State = state;

@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.AutoUpdate.Types;
+
+public delegate void UpdateStateChangedDelegate(UpdateClientResult result);
