@@ -42,4 +42,17 @@ public static class CommonExtensions
             return hash;
         }
     }
+
+    /// True when one of the device's DNS suffixes is the trusted network's suffix.
+    public static bool ContainsMatchingDnsSuffix(this IEnumerable<string> dnsSuffixes, string? trustedDnsSuffix, bool logWhatYouFind)
+    {
+        if (string.IsNullOrEmpty(trustedDnsSuffix)) return false;
+        var suffixes = dnsSuffixes.ToList();
+        if (logWhatYouFind)
+        {
+            Debug.Log.Info($"DNS suffixes of the device: {suffixes.ToArrayString()}");
+        }
+
+        return suffixes.Any(suffix => string.Equals(suffix.TrimEnd('.'), trustedDnsSuffix.TrimEnd('.'), StringComparison.OrdinalIgnoreCase));
+    }
 }

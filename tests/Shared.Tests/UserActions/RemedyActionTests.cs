@@ -25,6 +25,7 @@ public class RemedyActionTests(CollectiveFixture collective) : IClassFixture<Col
         lifeCycle.Consume(new RemedyDisplayMessage("Read this", "message-1", null), properties);
         lifeCycle.Consume(new RemedyReason("Why?", new RemedyProperties("why", Guid.Empty, "Reason"), "reason-1", null), properties);
         lifeCycle.Consume(new RemedyOtp("Code?", new RemedyProperties("mfa", Guid.NewGuid(), "MFA"), "otp-1", null), properties);
+        lifeCycle.Process();
         Assert.Equal(new[] { "message-1", "reason-1", "otp-1" }, actionCenter.GetPendingConsumerActions().Cast<IUserAction>().Select(a => a.Id));
 
         ((MessageAction)actionCenter.GetUserActionFromId("message-1")).Respond();

@@ -43,8 +43,9 @@ public static class TokenParser
         }
     }
 
-    public static string CreateDeviceClaimsToken(DeviceClaimsToken deviceClaimsToken)
+    public static string? CreateDeviceClaimsToken(DeviceClaimsToken? deviceClaimsToken)
     {
+        if (deviceClaimsToken == null) return null;
         var header = Base64UrlEncode("{\"alg\":\"none\",\"typ\":\"JWT\"}");
         var payload = Base64UrlEncode(new Dictionary<string, object> { ["claims"] = deviceClaimsToken.Plain }.ToJson());
         return $"{header}.{payload}.";

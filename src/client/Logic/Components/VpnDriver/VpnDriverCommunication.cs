@@ -9,6 +9,7 @@ using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Communication.Rpc;
 using Shared.Utility;
+using Json = Shared.Utility.Json;
 using Shared.Service.Interfaces;
 using Shared.Ssl;
 using Shared.Vpn;

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.IO;
 using System.Threading.Channels;
 using Shared.Utility;
+using Json = Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.VpnDriver
 {

@@ -10,6 +10,7 @@ using Shared.Debug;
 using Shared.Extensions;
 using Shared.Utility.Json;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 
 namespace Shared.Client.Logic.Components.ControlChannel
 {

@@ -23,6 +23,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionP
     private readonly IdentityProvider _identityProvider;
     private readonly Dictionary<Ui.ProviderActions.UserAction, IUserActionEndListener?> _actions = new();
     private readonly ConcurrentQueue<Ui.ProviderActions.UserAction> _updated = new();
+    private readonly ConcurrentQueue<(IConsumable, ConsumableProperties)> _remedies = new();
 
     public UserActionLifeCycleLogic(IActionCenter actionCenter, IRemedyActionHandler remedyActionHandler,
         IDeviceClaimsHandler deviceClaimsHandler, IdentityProvider identityProvider)
@@ -33,11 +34,12 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionP
         _identityProvider = identityProvider;
     }
 
-    public void Consume(IConsumable consumable) => Consume(consumable, new ConsumableProperties());
+    public void Consume(IConsumable consumable) => Add(consumable, new ConsumableProperties(), null);
 
     public void Consume(List<IConsumable> consumables) => consumables.ForEach(Consume);
 
-    public void Consume(IConsumable consumable, ConsumableProperties properties) => Add(consumable, properties, null);
+    /// A gateway's remedy, from the control channel's thread; it is shown at the next Process.
+    public void Consume(IConsumable consumable, ConsumableProperties properties) => _remedies.Enqueue((consumable, properties));
 
     public void CreateUserInteraction(IConsumable consumable, IUserActionEndListener listener, ConsumableProperties properties)
     {
@@ -69,6 +71,11 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionP
     /// Answered actions leave the Action Center; failed answers ask the user again.
     public void Process()
     {
+        while (_remedies.TryDequeue(out var remedy))
+        {
+            Add(remedy.Item1, remedy.Item2, null);
+        }
+
         while (_updated.TryDequeue(out var action))
         {
             if (!_actions.ContainsKey(action)) continue;

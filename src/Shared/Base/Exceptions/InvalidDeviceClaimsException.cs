@@ -1,0 +1,3 @@
+namespace Shared.Base.Exceptions;
+
+public class InvalidDeviceClaimsException(string message, Exception innerException) : Exception(message, innerException);

@@ -1,0 +1,8 @@
+namespace Shared.Vpn;
+
+public enum VpnSiteStatus
+{
+    Down,
+    Connected,
+    Up
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+public interface IGatewayContract
+{
+    int Version { get; set; }
+}
