@@ -2,7 +2,6 @@
 // need; it is not a real product component. This file: the HTTPS host that tests start in-process.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -11,7 +10,7 @@ using Microsoft.AspNetCore.WebUtilities;
 
 namespace Collective;
 
-/// A Gateway the sites' entitlement tokens point at (the Gateway listener itself comes later).
+/// A Gateway the sites' entitlement tokens point at; its TLS listener is in Gateway.cs.
 public sealed record GatewayEndpoint(string SiteId, string SiteName, string Name, int Port, int Weight)
 {
     public string Host => $"127.0.0.1:{Port}";
@@ -40,7 +39,7 @@ public sealed partial class CollectiveServer : IAsyncDisposable
         _jwtSecret = config.JwtSecret is { } secret ? Encoding.UTF8.GetBytes(secret) : RandomNumberGenerator.GetBytes(32);
         _gateways = config.Sites
             .SelectMany(site => site.Gateways.Select(gateway => new GatewayEndpoint(site.Id, site.Name, gateway.Name,
-                gateway.Port == 0 ? FreePort() : gateway.Port, gateway.Weight)))
+                gateway.Port, gateway.Weight))) // port 0 is resolved when the listener binds (StartGateways)
             .ToList();
         LogsFolder = Directory.CreateTempSubdirectory("collective-logs-").FullName;
 
@@ -90,6 +89,7 @@ public sealed partial class CollectiveServer : IAsyncDisposable
         var server = new CollectiveServer(config, port);
         try
         {
+            server.StartGateways();
             await server._app.StartAsync();
         }
         catch
@@ -103,7 +103,7 @@ public sealed partial class CollectiveServer : IAsyncDisposable
         return server;
     }
 
-    /// The Gateways of all sites, ports resolved (the seam for the Gateway listeners that come later).
+    /// The Gateways of all sites, ports resolved once started.
     public IReadOnlyList<GatewayEndpoint> ListGateways() => _gateways;
 
     public string SignJwt(JsonObject payload) => Jwt.Sign(payload, _jwtSecret);
@@ -118,6 +118,7 @@ public sealed partial class CollectiveServer : IAsyncDisposable
             return;
         }
 
+        await StopGatewaysAsync();
         await _app.StopAsync();
         await _app.DisposeAsync();
         Authority.Dispose();
@@ -185,14 +186,5 @@ public sealed partial class CollectiveServer : IAsyncDisposable
         public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
         public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

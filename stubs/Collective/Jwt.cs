@@ -17,8 +17,9 @@ internal static class Jwt
         return signingInput + "." + Base64UrlEncode(HMACSHA256.HashData(secret, Encoding.UTF8.GetBytes(signingInput)));
     }
 
-    /// The payload when the signature is ours (HS256) and "exp", when present, has not passed; else null.
-    public static JsonObject? Verify(string? jwt, byte[] secret)
+    /// The payload when the signature is ours (HS256) and "exp", when present, has not passed (when checkExpiry);
+    /// else null.
+    public static JsonObject? Verify(string? jwt, byte[] secret, bool checkExpiry = true)
     {
         var parts = jwt?.Split('.');
         if (parts is not { Length: 3 } || ReadPart(parts[0]) is not { } header || Text(header["alg"]) != "HS256")
@@ -34,7 +35,7 @@ internal static class Jwt
 
         var payload = ReadPart(parts[1]);
         var exp = payload?["exp"] as JsonValue;
-        if (exp is not null && (!exp.TryGetValue<long>(out var expires) || expires <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()))
+        if (checkExpiry && exp is not null && (!exp.TryGetValue<long>(out var expires) || expires <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()))
         {
             return null;
         }

@@ -30,7 +30,7 @@ public static class Program
         Console.WriteLine($"CA fingerprint (SHA-256): {server.CaFingerprint}");
         foreach (var gateway in server.ListGateways())
         {
-            Console.WriteLine($"Gateway {gateway.SiteName}/{gateway.Name}: {gateway.Host} (listener not implemented yet)");
+            Console.WriteLine($"Gateway {gateway.SiteName}/{gateway.Name}: {gateway.Host} (TLS, client certificate from the CA)");
         }
 
         Console.WriteLine($"Uploaded logs: {server.LogsFolder} (removed on exit)");

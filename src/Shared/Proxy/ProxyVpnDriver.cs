@@ -113,6 +113,8 @@ namespace Shared.Proxy
 
             foreach (var disconnectedSite in sites.Statuses.Where(sitesStatus => sitesStatus.Value.SiteState == SiteState.Disconnected))
             {
+                if (disconnectedSite.Value.VpnErrorCode != Vpn.VpnErrorCode.None)
+                    OnError?.Invoke(disconnectedSite.Value.VpnErrorCode, disconnectedSite.Key);
                 OnControlChannelErrorReceived?.Invoke(disconnectedSite.Key);
             }
         }

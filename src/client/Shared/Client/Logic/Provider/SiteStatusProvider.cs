@@ -56,7 +56,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
         }
     }
 
-    /// A site of the configuration whose tunnel is up.
+    /// The last status of each site.
     public IReadOnlyDictionary<string, SiteStatus> Statuses
     {
         get

@@ -20,6 +20,14 @@ public class SitesLogic(IGatewayLogicFactory gatewayLogicFactory, SiteStatusProv
 
     public void SynchronizeSites(Types.Sites sites, bool sitesChanged, Time currentTime)
     {
+        if (siteStatusProvider.Suspended)
+        {
+            // A suspended session keeps no gateway sessions; they log in again on resume.
+            Dispose();
+            Status = LogicStatus.Idle;
+            return;
+        }
+
         if (sitesChanged)
         {
             foreach (var (name, status) in sites.Statuses)
@@ -58,7 +66,7 @@ public class SitesLogic(IGatewayLogicFactory gatewayLogicFactory, SiteStatusProv
         var statuses = siteStatusProvider.Statuses;
         foreach (var site in sites)
         {
-            var state = statuses.TryGetValue(site.Name, out var status) ? status.SiteState : SiteState.Disconnected;
+            var state = !siteStatusProvider.Suspended && statuses.TryGetValue(site.Name, out var status) ? status.SiteState : SiteState.Disconnected;
             site.State = state == SiteState.Connected && !(_gatewayLogics.TryGetValue(site.Name, out var gatewayLogic) && gatewayLogic.IsConnected)
                 ? SiteState.Connecting
                 : state;
