@@ -4,7 +4,6 @@ namespace Shared.Client.Ssl { }
 namespace Shared.TransferObjects.Beans { }
 namespace Shared.Communication.Hypertext { }
 namespace Shared.Utility.OsHandling { }
-namespace Shared.Client.Logic.Factory { }
 namespace Shared.Client.Logic.Extensions { }
 namespace Shared.Client.Tokens.Contracts { }
 namespace Shared.Enforcement { }

@@ -63,6 +63,7 @@ public sealed partial class CollectiveServer : IAsyncDisposable
         _app.Use(CheckApiVersion);
         _app.Use(api.CheckClaimsToken);
         api.Map(_app);
+        new SignInPage(this).Map(_app);
     }
 
     /// https://127.0.0.1:PORT/
@@ -142,6 +143,12 @@ public sealed partial class CollectiveServer : IAsyncDisposable
 
     private static async Task CheckApiVersion(HttpContext context, RequestDelegate next)
     {
+        if (SignInPage.IsBrowserPath(context.Request.Path))
+        {
+            await next(context);
+            return;
+        }
+
         var match = AcceptedVersion().Match(context.Request.Headers.Accept.ToString());
         if (!match.Success || !int.TryParse(match.Groups[1].Value, out var version)
             || version is < MinApiVersion or > MaxApiVersion)

@@ -269,7 +269,7 @@ internal sealed class ControllerApi(CollectiveServer server)
         ? CollectiveServer.Error(404, "Unknown identity provider")
         : Results.Json(new { provider.Id, provider.Name, provider.Type, redirectUrl = RedirectUrl(provider), provider.OnBoardingOtp });
 
-    /// Sign-in page of an external (Saml/Oidc) provider; the stand-in's own page comes later.
+    /// Sign-in page of an external (Saml/Oidc) provider: the configured one, else the stand-in's (SignInPage.cs).
     private string? RedirectUrl(IdentityProviderConfig provider) =>
         provider.RedirectUrl ?? (provider.Type is IdentityProviderType.Saml or IdentityProviderType.Oidc
             ? $"{server.ControllerUrl}sign-in/{provider.Id}"
@@ -306,7 +306,14 @@ internal sealed class ControllerApi(CollectiveServer server)
                         : CollectiveServer.Error(401, InvalidCredentials, failureType);
                 }
 
+                // Signed by this server and not expired (SignInPage's token); one made for another provider is refused.
                 var payload = server.VerifyJwt(external!);
+                if (Jwt.Text(payload?["providerId"]) is { } tokenProvider
+                    && (!Guid.TryParse(tokenProvider, out var tokenProviderId) || tokenProviderId != provider.Id))
+                {
+                    payload = null;
+                }
+
                 username = Jwt.Text(payload?["username"]) ?? Jwt.Text(payload?["sub"]) ?? "";
                 user = FindUser(username);
                 username = user?.Username ?? username;

@@ -26,7 +26,10 @@ public sealed class CollectiveFixture : IAsyncLifetime
           "identityProviders": [
             { "name": "local", "type": "Credentials" },
             { "name": "local-otp", "type": "Credentials", "onBoardingOtp": true },
-            { "name": "push", "type": "Credentials", "onBoardingOtp": true, "onBoardingOtpType": "Push" }
+            { "name": "push", "type": "Credentials", "onBoardingOtp": true, "onBoardingOtpType": "Push" },
+            { "name": "saml", "type": "Saml" },
+            { "name": "oidc", "type": "Oidc" },
+            { "name": "certificate", "type": "Certificate" }
           ],
           "sites": [
             { "id": "site-a", "name": "Site A", "routes": [ "10.1.0.0/16" ], "gateways": [ { "name": "gw-a" } ], "policyNames": [ "Policy A" ] },

@@ -17,7 +17,7 @@ public class CertificateProvider : IdentityProvider
         }
     }
 
-    public override string? CreateDistinguishedOnBoardingCookieKey() => SecureCertificate?.Certificate.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false)?.ToLowerInvariant();
+    public override string? CreateDistinguishedOnBoardingCookieKey() => SecureCertificate?.Name.ToLowerInvariant();
 
     public override void AddAuthentication(AuthenticationRequestContract request)
     {
@@ -26,7 +26,8 @@ public class CertificateProvider : IdentityProvider
             throw new ArgumentException("No certificate was chosen.");
         }
 
-        request.Certificate = Convert.ToBase64String(SecureCertificate.Certificate.RawData);
+        using var certificate = SecureCertificate.Open();
+        request.Certificate = Convert.ToBase64String(certificate.RawData);
         request.SignedData = SecureCertificate.Sign(request.DeviceId);
     }
 }

@@ -1,0 +1,115 @@
+using System.Security.Cryptography.X509Certificates;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
+using Xunit;
+
+namespace Shared.Tests.Login;
+
+public class LoginLogicTests(CollectiveFixture collective) : IClassFixture<CollectiveFixture>
+{
+    [Fact]
+    public void CredentialsSignInAndRememberedCredentialsSignInWithoutAsking()
+    {
+        using var session = new LoginSession(collective, new CredentialProvider { Name = "local" });
+
+        var form = session.Pending<AuthenticationLoginAction>();
+        (form.Username, form.Password) = ("alice", "wrong");
+        form.SubmitInput();
+        ControllerClient.Eventually(() => form.ErrorMessage != null, () => session.Tick());
+        Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, form.ErrorMessage.Message);
+
+        (form.Password, form.RememberMe) = ("alice-password", true);
+        form.SubmitInput();
+        session.UntilSignedIn();
+        Assert.Equal("alice", session.Client.TokenProvider.ClaimsToken!.Info.Username);
+
+        session.Client.TokenProvider.CleanUp();
+        session.NewLogic(autoLogin: true);
+        session.UntilSignedIn();
+        Assert.Empty(session.ActionCenter.GetPendingConsumerActions());
+        Assert.NotNull(session.Client.TokenProvider.ClaimsToken);
+    }
+
+    [Fact]
+    public void CertificateSignInAsksForThePin()
+    {
+        using var issuer = new ControllerClient();
+        issuer.LoginApi.Login(issuer.Initialize(collective.ControllerUrl, collective.Server.CaFingerprint, "local", "alice", "alice-password"),
+            new AuthenticationDisplayMessages());
+        using var session = new LoginSession(collective, new CertificateProvider { Name = "certificate" });
+        var certificates = Directory.CreateDirectory(Path.Combine(session.Client.DataFolder, "certificates")).FullName;
+        var issued = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(issuer.CertificateProvider.VpnCertificate), null, X509KeyStorageFlags.Exportable);
+        File.WriteAllBytes(Path.Combine(certificates, "alice.p12"), issued.Export(X509ContentType.Pkcs12, "1234"));
+
+        var form = session.Pending<CertificateLoginAction>();
+        Assert.Equal(new[] { "alice.p12" }, form.Certificates);
+        form.Thumbprint = "alice.p12";
+        form.SubmitInput();
+        ControllerClient.Eventually(() => form.PinRequired, () => session.Tick());
+
+        form.Pin = "1234";
+        form.SubmitInput();
+        session.UntilSignedIn();
+        Assert.Equal("alice", session.Client.TokenProvider.ClaimsToken!.Info.Username);
+    }
+
+    [Fact]
+    public async Task SamlSignInCompletesWithTheProvidersAnswerAndCancelReturnsToTheChoice()
+    {
+        using var session = new LoginSession(collective, new SamlProvider { Name = "saml" });
+
+        var form = session.Pending<ExternalLoginAction>();
+        form.SubmitInput();
+        ControllerClient.Eventually(() => session.Links.Count == 1, () => session.Tick());
+        form.CancelInput();
+        Assert.False(form.LoginInProgress);
+
+        form.SubmitInput();
+        ControllerClient.Eventually(() => session.Links.Count == 2, () => session.Tick());
+        await LoginSession.SignInAtProviderAsync(session.Links[1], "bob", "bob-password");
+        session.UntilSignedIn();
+        Assert.Equal("bob", session.Client.TokenProvider.ClaimsToken!.Info.Username);
+    }
+
+    [Fact]
+    public async Task OidcSignInKeepsTheRefreshTokenForTheNextSignIn()
+    {
+        using var session = new LoginSession(collective, new OidcProvider { Name = "oidc" });
+
+        var form = session.Pending<ExternalLoginAction>();
+        form.SubmitInput();
+        ControllerClient.Eventually(() => session.Links.Count == 1, () => session.Tick());
+        await LoginSession.SignInAtProviderAsync(session.Links[0], "alice", "alice-password");
+        session.UntilSignedIn();
+        Assert.Contains("alice", session.Client.SecureStorage.FetchOidcRefreshToken("oidc"));
+
+        session.Client.TokenProvider.CleanUp();
+        session.Profile.IdentityProvider.DiscardToken(false);
+        session.NewLogic(autoLogin: false);
+        session.Pending<ExternalLoginAction>().SubmitInput();
+        session.UntilSignedIn();
+        Assert.Single(session.Links);
+        Assert.Equal("alice", session.Client.TokenProvider.ClaimsToken!.Info.Username);
+    }
+
+    [Theory]
+    [InlineData("local-otp", "bob", "bob-password", "654321")]
+    [InlineData("push", "alice", "alice-password", null)]
+    public void OnBoardingOtpRegistersTheDevice(string provider, string username, string password, string? code)
+    {
+        using var session = new LoginSession(collective, new CredentialProvider { Name = provider });
+        var form = session.Pending<AuthenticationLoginAction>();
+        (form.Username, form.Password) = (username, password);
+        form.SubmitInput();
+
+        var otp = session.Pending<OtpLoginAction>();
+        Assert.Equal(code == null, otp.Push);
+        otp.Pin = code;
+        otp.SubmitInput();
+        session.UntilSignedIn();
+        Assert.Equal(username, session.Client.TokenProvider.ClaimsToken!.Info.Username);
+    }
+}
