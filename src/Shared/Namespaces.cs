@@ -8,3 +8,4 @@ namespace Shared.Client.Logic.Extensions { }
 namespace Shared.Client.Tokens.Contracts { }
 namespace Shared.Enforcement { }
 namespace Shared.JsonRPC { }
+namespace Shared.Base.Extensions { }

@@ -59,6 +59,7 @@ public sealed class ControllerClient : IDisposable
     {
         SecureStorage = new SecureStorage(DataFolder);
         var settings = new SettingsManager(DataFolder);
+        Setup = new Setup(SecureStorage, settings);
         var appConfiguration = new AppConfiguration(settings, SecureStorage, new NullPlatformTools(),
             new SystemInformationProvider(DataFolder), new OnDemandClaimProvider(), new DeviceScriptHandler(settings.ScriptsPath!));
         CertificateProvider = new CertificateProvider(SecureStorage, TokenProvider);
@@ -72,7 +73,7 @@ public sealed class ControllerClient : IDisposable
 
     public string DataFolder { get; } = Directory.CreateTempSubdirectory("shared-tests-").FullName;
     public SecureStorage SecureStorage { get; }
-    public Setup Setup { get; } = new();
+    public Setup Setup { get; }
     public TokenProvider TokenProvider { get; } = new();
     public CertificateProvider CertificateProvider { get; }
     public DeviceClaimsHandler DeviceClaimsHandler { get; }

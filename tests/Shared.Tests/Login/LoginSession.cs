@@ -4,7 +4,6 @@ using Shared.Client.App;
 using Shared.Client.App.Platform;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
@@ -24,7 +23,7 @@ public sealed class LoginSession : IDisposable
         Profile = new Profile { Name = "test", ControllerUrl = collective.ControllerUrl, CaFingerprint = collective.Server.CaFingerprint, IdentityProvider = provider };
         var settings = new SettingsManager(Client.DataFolder);
         Configurator = new ConfiguratorManager(Client.DataFolder, Client.SecureStorage, settings);
-        _factory = new LoginLogicFactory(ActionCenter, new AppSettings(new Setup()), Client.LoginApi, Client.SecureStorage, Configurator,
+        _factory = new LoginLogicFactory(ActionCenter, new AppSettings(Client.Setup), Client.LoginApi, Client.SecureStorage, Configurator,
             new ProviderHandlerFactory(ActionCenter, Client.SecureStorage, Client.CertificateProvider), Profile);
         ActionCenter.OnSendSamlLink += (url, _) => Links.Add(url);
         ActionCenter.OnSendWeblink += Links.Add;

@@ -190,7 +190,7 @@ public class SessionCollectionLogic : IDisposable
         CurrentSessionLogic?.Resume();
     }
 
-    public void Logout(bool removeCredentials, ErrorMessage errorMessage)
+    public void Logout(bool removeCredentials, ErrorMessage errorMessage = null)
     {
         CurrentSessionLogic?.Logout(removeCredentials, errorMessage);
     }

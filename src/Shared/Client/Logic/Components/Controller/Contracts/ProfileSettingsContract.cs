@@ -1,5 +1,3 @@
-using System.Text.Json.Nodes;
-
 namespace Shared.Client.Logic.Components.Controller.Contracts;
 
 /// The profiles an administrator configures through the Controller.
@@ -7,7 +5,7 @@ public class ProfileSettingsContract
 {
     public bool ControlledByAdmin { get; set; }
     public bool Force { get; set; }
-    public List<JsonObject> Profiles { get; set; } = new();
+    public List<ConfiguredProfileContract> Profiles { get; set; } = new();
 
     public override string ToString() => $"ControlledByAdmin: {ControlledByAdmin}, Force: {Force}, Profiles: {Profiles.Count}";
 }

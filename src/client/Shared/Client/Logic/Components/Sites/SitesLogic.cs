@@ -1,6 +1,7 @@
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Provider;
 using Shared.Debug;
@@ -73,6 +74,15 @@ public class SitesLogic(IGatewayLogicFactory gatewayLogicFactory, SiteStatusProv
         }
 
         return sites;
+    }
+
+    public SessionLogic.ConnectedSitesStatus GetConnectedSites()
+    {
+        var sites = GetSites();
+        var connected = sites?.Count(site => site.State == SiteState.Connected) ?? 0;
+        return connected == 0 ? SessionLogic.ConnectedSitesStatus.None
+            : connected == sites!.Count ? SessionLogic.ConnectedSitesStatus.All
+            : SessionLogic.ConnectedSitesStatus.Partially;
     }
 
     public void NotifySitesUnreachableUpdated(List<string> fallbackSites, List<string> unreachableSites)
