@@ -12,7 +12,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate;
 
 public class FileDownloader
 {
-    private static readonly HttpClient Client = new();
+    private static readonly HttpClient Client = new() { MaxResponseContentBufferSize = 450_000_000, Timeout = TimeSpan.FromMinutes(15) };
 
     private readonly string _downloadDestinationPath;
     private readonly TimeSpan _timeout = TimeSpan.FromMinutes(15);
@@ -23,13 +23,11 @@ public class FileDownloader
     public FileDownloader(string downloadDestinationPath)
     {
         _downloadDestinationPath = downloadDestinationPath;
-        Client.MaxResponseContentBufferSize = 450_000_000;
-        Client.Timeout = _timeout;
         string applicationVersion = ApplicationVersion.Current() is null
             ? ""
             : System.Text.RegularExpressions.Regex.Replace(ApplicationVersion.Current()?.Version, @"[^\u0000-\u007F]+", string.Empty);
         var userAgent = new ProductHeaderValue("EvsatixClient", applicationVersion);
-        Client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(userAgent));
+        if (Client.DefaultRequestHeaders.UserAgent.Count == 0) Client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(userAgent));
     }
 
     public event FileDownloadCompleted OnDownloadCompleted;

@@ -11,7 +11,8 @@ public class UiControllerSettingsContract
     public bool SuspendAndResume { get; set; }
     public bool NewUserOnboarding { get; set; }
 
-    public static UiControllerSettingsContract FromControllerSettings(ControllerDefinedClientSettings settings) => new()
+    /// Null when the Controller sent no client settings.
+    public static UiControllerSettingsContract? FromControllerSettings(ControllerDefinedClientSettings? settings) => settings == null ? null : new()
     {
         ListEntitlements = settings.ListEntitlements == ShowOrHide.Show,
         AttentionLevel = settings.AttentionLevel.ToString(),
