@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Interfaces;
 using Shared.Client.App.Platform;
@@ -13,6 +14,37 @@ namespace Shared.Client.App;
 /// The start: the platform classes of this machine and the logic built on them.
 public static class Program
 {
+    /// Program [data folder] [--service]: with --service the headless service, else the engine for a UI; both take
+    /// their local connections on client.sock in the data folder.
+    public static int Main(string[] args)
+    {
+        var service = args.Contains("--service");
+        var dataFolder = args.FirstOrDefault(arg => !arg.StartsWith("--")) ??
+                         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "zta-client");
+        var logicFactory = CreateLogicFactory(dataFolder, service ? ClientType.Headless : ClientType.Engine, out var appConfiguration,
+            out var configuratorManager);
+        using var stop = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+        {
+            context.Cancel = true;
+            logicFactory.StatusProvider.Shutdown();
+        });
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            logicFactory.StatusProvider.Shutdown();
+        };
+        if (!service)
+        {
+            Console.Error.WriteLine("The UI mode has not landed yet; start with --service.");
+            return 2;
+        }
+
+        using var serviceApp = new ServiceApp(logicFactory.StatusProvider, new UnixSocketServerCommunicationFactory(), configuratorManager,
+            appConfiguration.PlatformTools, logicFactory, dataFolder);
+        serviceApp.StartService(blocking: true);
+        return 0;
+    }
+
     /// The engine on the data folder: its platform layer, settings and logic.
     public static LogicFactory CreateLogicFactory(string dataFolder, ClientType clientType, out AppConfiguration appConfiguration,
         out IConfiguratorManager configuratorManager, IClientIdleLogic? idleLogic = null)

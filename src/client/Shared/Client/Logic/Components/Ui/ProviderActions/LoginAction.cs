@@ -15,6 +15,13 @@ public abstract class LoginAction : ProcessingAction, ILoginAction
     public bool Authenticating { get; set; }
     public bool AutoLoginOngoing { get; set; }
 
+    /// Asked for input again: it is processing only while the sign-in is authenticating.
+    public override void WaitForUserInput()
+    {
+        base.WaitForUserInput();
+        Processing = Authenticating;
+    }
+
     /// The user sent the form.
     public void SubmitInput()
     {
