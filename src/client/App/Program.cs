@@ -33,13 +33,15 @@ public static class Program
             e.Cancel = true;
             logicFactory.StatusProvider.Shutdown();
         };
+        var server = new UnixSocketServerCommunicationFactory();
         if (!service)
         {
-            Console.Error.WriteLine("The UI mode has not landed yet; start with --service.");
-            return 2;
+            using var uiApp = new UiApp(logicFactory, server, dataFolder);
+            uiApp.Run();
+            return 0;
         }
 
-        using var serviceApp = new ServiceApp(logicFactory.StatusProvider, new UnixSocketServerCommunicationFactory(), configuratorManager,
+        using var serviceApp = new ServiceApp(logicFactory.StatusProvider, server, configuratorManager,
             appConfiguration.PlatformTools, logicFactory, dataFolder);
         serviceApp.StartService(blocking: true);
         return 0;

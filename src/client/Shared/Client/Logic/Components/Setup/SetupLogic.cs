@@ -19,6 +19,13 @@ public class SetupLogic(Setup setup, SessionCollection sessionCollection, ISecur
     /// The setup changes: leave the profiles for the setup; autoLogin signs the next session in without asking.
     public event Action<bool>? OnSetupWillBeUpdated;
 
+    /// The user approved this client to act for them.
+    public bool HasUserApproval
+    {
+        get => settingsManager.HasUserApproval;
+        set => settingsManager.HasUserApproval = value;
+    }
+
     /// A first start with provisioned profiles creates them before showing the setup.
     public bool WillMigrate => !setup.Created && settingsManager.DefaultProfiles is { Count: > 0 };
 

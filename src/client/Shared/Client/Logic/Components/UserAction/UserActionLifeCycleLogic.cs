@@ -132,7 +132,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionP
             RemedyDisplayMessage remedy => new MessageAction(remedy.ActionIdentifier, remedy.GroupId) { Message = remedy.Message },
             RemedyOtp remedy => new OtpAction(remedy, _remedyActionHandler, _identityProvider)
                 { Message = remedy.Message, DisplayName = remedy.RemedyProperties.DisplayName },
-            RemedyEnterPassword remedy => new EnterPasswordAction(remedy, _remedyActionHandler)
+            RemedyEnterPassword remedy => new EnterPasswordAction(remedy, _remedyActionHandler, _identityProvider)
                 { Message = remedy.Message, DisplayName = remedy.RemedyProperties.DisplayName },
             RemedyReason remedy => new ReasonAction(remedy, _deviceClaimsHandler)
                 { Message = remedy.Message, DisplayName = remedy.RemedyProperties.DisplayName },

@@ -1,0 +1,14 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class AbortProfileSelectionContractLogic(EmptyContract contract) : EmpowerContractLogic<EmptyContract>(contract)
+{
+    protected override object? Process(EmptyContract contract, StatusProvider statusProvider, IActionCenter? actionCenter)
+    {
+        statusProvider.AbortProfileSelection();
+        return null;
+    }
+}

@@ -1,0 +1,14 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class DeactivateActionContractLogic(UserActionContract contract) : EmpowerContractLogic<UserActionContract>(contract)
+{
+    protected override object? Process(UserActionContract contract, StatusProvider statusProvider, IActionCenter? actionCenter)
+    {
+        Required(actionCenter).DeactivateAction(contract.Id);
+        return null;
+    }
+}

@@ -1,0 +1,17 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class LoginCertificateRefreshLogic(LoginCertificateContract contract) : EmpowerContractLogic<LoginCertificateContract>(contract)
+{
+    protected override object? Process(LoginCertificateContract contract, StatusProvider statusProvider, IActionCenter? actionCenter)
+    {
+        var form = Pending<CertificateLoginAction>(statusProvider);
+        form.Refresh = contract.Refresh;
+        form.SubmitInput();
+        return null;
+    }
+}

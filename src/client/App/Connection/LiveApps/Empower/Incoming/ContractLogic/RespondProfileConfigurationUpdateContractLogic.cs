@@ -1,0 +1,15 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class RespondProfileConfigurationUpdateContractLogic(RespondGenericContract contract) : EmpowerContractLogic<RespondGenericContract>(contract)
+{
+    protected override object? Process(RespondGenericContract contract, StatusProvider statusProvider, IActionCenter? actionCenter)
+    {
+        Find<ProfileConfigurationUpdateAction>(statusProvider, contract.Id).Respond();
+        return null;
+    }
+}
