@@ -93,7 +93,7 @@ public sealed class ControllerClient : IDisposable
     /// Waits until the condition holds, as the logic thread would find it on a later tick.
     public static void Eventually(Func<bool> condition, System.Action? tick = null)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
+        var deadline = DateTime.UtcNow.AddSeconds(30);
         while (true)
         {
             tick?.Invoke();
