@@ -5,6 +5,8 @@ using Shared.Client.App.Platform;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
 using Shared.Proxy;
@@ -47,6 +49,11 @@ public static class Program
         return 0;
     }
 
+    /// The VPN driver service when the settings name its socket, else the built-in proxy driver.
+    private static Func<IVpnDriver> VpnDriverFactory(SettingsManager settings) => settings.VpnDriverSocket is { } socket
+        ? () => new VpnDriverGeneric(new VpnDriverCommunication(new UnixSocketTextCommunicationFactory(socket)))
+        : () => new ProxyVpnDriver(new NullProxyAutoConfig());
+
     /// The engine on the data folder: its platform layer, settings and logic.
     public static LogicFactory CreateLogicFactory(string dataFolder, ClientType clientType, out AppConfiguration appConfiguration,
         out IConfiguratorManager configuratorManager, IClientIdleLogic? idleLogic = null)
@@ -70,6 +77,6 @@ public static class Program
         // One client updates once: the sessions share the update logic.
         var versionUpdateLogic = new Lazy<LinuxVersionUpdateLogic>(() => new LinuxVersionUpdateLogic(settings, Path.Combine(dataFolder, "updates")));
         return new LogicFactory(appConfiguration, appSettings, configuratorManager, new ShortcutHandler(), new LogPackageHandler(dataFolder),
-            idleLogic ?? new ClientIdleLogic(), () => versionUpdateLogic.Value, () => new ProxyVpnDriver(new NullProxyAutoConfig()));
+            idleLogic ?? new ClientIdleLogic(), () => versionUpdateLogic.Value, VpnDriverFactory(settings));
     }
 }

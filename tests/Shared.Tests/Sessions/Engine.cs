@@ -18,9 +18,14 @@ public sealed class Engine : IDisposable, IClientIdleLogic
     private readonly CollectiveFixture _collective;
     private readonly LongThreadHandle _thread;
 
-    public Engine(CollectiveFixture collective, ClientType clientType = ClientType.Engine)
+    public Engine(CollectiveFixture collective, ClientType clientType = ClientType.Engine, string? vpnDriverSocket = null)
     {
         _collective = collective;
+        if (vpnDriverSocket != null)
+        {
+            File.WriteAllText(Path.Combine(DataFolder, "settings.json"), new System.Text.Json.Nodes.JsonObject { ["VpnDriverSocket"] = vpnDriverSocket }.ToJsonString());
+        }
+
         LogicFactory = Program.CreateLogicFactory(DataFolder, clientType, out _, out _, this);
         BusinessLogic = LogicFactory.CreateBusinessLogic(waitForReady: true);
         _thread = LongThread.Run(BusinessLogic.Start, "Business Logic");

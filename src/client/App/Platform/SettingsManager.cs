@@ -51,6 +51,9 @@ public class SettingsManager : ISettingsManager
 
     public bool NoIntroMessage { get => Get<bool>(nameof(NoIntroMessage)); set => Set(nameof(NoIntroMessage), value); }
     public string? Profile { get => Get<string>(nameof(Profile)); set => Set(nameof(Profile), value); }
+
+    /// The socket of the VPN driver service to use; none means the built-in proxy driver.
+    public string? VpnDriverSocket => Get<string>(nameof(VpnDriverSocket));
     public Uri? ControllerUrl { get => Get<Uri>(nameof(ControllerUrl)); set => Set(nameof(ControllerUrl), value); }
 
     public IReadOnlyList<string>? ProfilesControlledByAdminCollectives
