@@ -61,14 +61,7 @@ public class ConnectCertificateLoginHandler(IActionCenter actionCenter, AppSetti
         provider.SecureCertificate = certificate;
         try
         {
-            Login();
-            Finish(LoginState.LoggingIn);
-        }
-        catch (OnBoardingOtpException e)
-        {
-            LoginData.OnBoardingOtpMessage = e.OtpMessage;
-            LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-            Finish(LoginState.OnBoardingOtp);
+            LoginOrOnBoard();
         }
         catch (ErrorMessageException e)
         {

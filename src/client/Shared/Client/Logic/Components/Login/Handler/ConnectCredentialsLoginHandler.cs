@@ -43,7 +43,7 @@ public class ConnectCredentialsLoginHandler(IActionCenter actionCenter, AppSetti
         provider.RememberMe = action.RememberMe;
         try
         {
-            Login();
+            if (!LoginOrOnBoard()) return;
             if (action.RememberMe || AppSettings.KeepCredentials || LoginData.ForceKeepMeSignedIn == Toggle.Enabled)
             {
                 secureStorage.StoreCredentials(credentials, profileId);
@@ -52,14 +52,6 @@ public class ConnectCredentialsLoginHandler(IActionCenter actionCenter, AppSetti
             {
                 secureStorage.RemoveCredentials(profileId);
             }
-
-            Finish(LoginState.LoggingIn);
-        }
-        catch (OnBoardingOtpException e)
-        {
-            LoginData.OnBoardingOtpMessage = e.OtpMessage;
-            LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-            Finish(LoginState.OnBoardingOtp);
         }
         catch (ErrorMessageException e)
         {

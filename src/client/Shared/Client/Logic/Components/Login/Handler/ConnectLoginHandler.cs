@@ -3,6 +3,7 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
@@ -31,4 +32,23 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
     protected ProviderNameObject FetchProviderDetails() => _controllerLoginApi.GetProviderDetails(LoginData.IdentityProvider.Name);
 
     protected IOtpSeed InitializeOnBoardingOtpSeed() => _controllerLoginApi.InitializeOnBoardingOtpSeed();
+
+    /// Signs in; true when signed in, false when the Controller first asks for the one-time password that
+    /// registers this device.
+    protected bool LoginOrOnBoard()
+    {
+        try
+        {
+            Login();
+            Finish(LoginState.LoggingIn);
+            return true;
+        }
+        catch (OnBoardingOtpException e)
+        {
+            LoginData.OnBoardingOtpMessage = e.OtpMessage;
+            LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
+            Finish(LoginState.OnBoardingOtp);
+            return false;
+        }
+    }
 }
