@@ -42,4 +42,24 @@ public class RemedyAnswerTests(CollectiveFixture collective) : IClassFixture<Col
 
         Assert.True(Assert.Throws<CertificateInvalidException>(() => client.ControllerApi.FetchIdentityProviderByName("local")).CA);
     }
+
+    [Fact]
+    public async Task AnUnsupportedApiVersionAndTheLicenceLimitAreShownAsSuch()
+    {
+        using (var client = new ControllerClient())
+        {
+            var loginData = client.Initialize(collective.ControllerUrl, collective.Server.CaFingerprint, "local", "alice", "alice-password");
+            client.ControllerApi.Reinitialize(collective.ControllerUrl, 2);
+            Assert.Equal(DisplayMessages.ApiIncompatibleError,
+                Assert.Throws<ErrorMessageException>(() => client.LoginApi.Login(loginData, new AuthenticationDisplayMessages())).Message);
+        }
+
+        var config = CollectiveConfig.Parse(CollectiveFixture.Config);
+        config.LicenseLimit = 0;
+        await using var full = await CollectiveServer.StartAsync(config);
+        using var refused = new ControllerClient();
+        var refusedLogin = refused.Initialize(new(full.ControllerUrl), full.CaFingerprint, "local", "bob", "bob-password");
+        Assert.Equal(DisplayMessages.LicenseError,
+            Assert.Throws<ErrorMessageException>(() => refused.LoginApi.Login(refusedLogin, new AuthenticationDisplayMessages())).Message);
+    }
 }

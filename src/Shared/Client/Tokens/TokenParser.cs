@@ -15,8 +15,8 @@ public static class TokenParser
         try
         {
             var payload = ReadPayload(jwt);
-            return new ClaimsToken(jwt, new ClaimsTokenInfo((string)payload["jti"]!, (string)payload["username"]!,
-                (string)payload["dn"]!, ReadExpiration(payload)));
+            return new ClaimsToken(jwt, new ClaimsTokenInfo(Required(payload, "jti"), Required(payload, "username"),
+                Required(payload, "dn"), ReadExpiration(payload)));
         }
         catch (Exception e) when (e is FormatException or InvalidOperationException or NullReferenceException or JsonException)
         {
@@ -32,7 +32,7 @@ public static class TokenParser
             var payload = ReadPayload(jwt);
             var siteInfo = payload["site"]!.ToJsonString().ToObject<SiteInfo>()!;
             var entitlements = payload["entitlements"]?.ToJsonString().ToObject<List<Entitlement>>() ?? new List<Entitlement>();
-            var tokenInfo = new EntitlementTokenInfo((string)payload["jti"]!, (string?)payload["allocatedIpv4"],
+            var tokenInfo = new EntitlementTokenInfo(Required(payload, "jti"), (string?)payload["allocatedIpv4"],
                 (string?)payload["allocatedIpv6"], ReadExpiration(payload));
             return new EntitlementToken(jwt, siteInfo, tokenInfo,
                 new SiteEntitlements { SiteName = siteInfo.Name, Entitlements = entitlements });
@@ -63,6 +63,9 @@ public static class TokenParser
         payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
         return JsonNode.Parse(Convert.FromBase64String(payload))!.AsObject();
     }
+
+    private static string Required(JsonObject payload, string name) =>
+        (string?)payload[name] ?? throw new FormatException($"The token has no '{name}'.");
 
     private static DateTime? ReadExpiration(JsonObject payload)
     {
