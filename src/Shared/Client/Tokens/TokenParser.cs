@@ -51,7 +51,8 @@ public static class TokenParser
         return $"{header}.{payload}.";
     }
 
-    private static JsonObject ReadPayload(string jwt)
+    /// The claims of a JWT, unverified; throws FormatException when it is not one.
+    public static JsonObject ReadPayload(string jwt)
     {
         var parts = jwt.Split('.');
         if (parts.Length != 3)

@@ -73,9 +73,10 @@ public class OidcHandler(IActionCenter actionCenter, OidcProvider provider, ISec
         if (string.IsNullOrEmpty(refreshToken)) return;
         try
         {
-            provider.Username = TokenParser.ParseClaimsToken(idToken ?? "").Info.Username;
+            var claims = TokenParser.ReadPayload(idToken ?? "");
+            provider.Username = (string?)claims["username"] ?? (string?)claims["sub"];
         }
-        catch (InvalidClaimsTokenException)
+        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException)
         {
             provider.Username = null;
         }
