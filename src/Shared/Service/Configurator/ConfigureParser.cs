@@ -31,7 +31,7 @@ public class ConfigureParser(IConfiguratorManager configuratorManager, Client.Lo
             {
                 var profile = ProfileUrl.Parse(url);
                 configuratorManager.ControllerUrl = new Uri(url);
-                var existing = setup.Profiles.Find(p => p.ControllerUrl.Url == profile.ControllerUrl.Url && p.IdentityProvider.Name == profile.IdentityProvider.Name);
+                var existing = setup.FindSame(profile);
                 if (existing == null) setup.Save(profile);
                 result = result with { ProfileAdded = existing ?? profile };
             }

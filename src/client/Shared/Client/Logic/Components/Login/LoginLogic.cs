@@ -46,7 +46,7 @@ public class LoginLogic : IDisposable
                 _loginData.IdentityProvider?.DiscardToken();
             }
 
-            Restart(_factory.CreateHandler(_loginData), logoutErrorMessage);
+            Restart(_factory.CreateHandler(_loginData));
             _task = _handler!.StartAsync(null, logoutErrorMessage);
         }
 
@@ -72,11 +72,11 @@ public class LoginLogic : IDisposable
                 _handler!.CleanUp();
                 return true;
             case LoginState.OnBoardingOtp:
-                Restart(_factory.CreateOnBoardingOtpHandler(_loginData), null);
+                Restart(_factory.CreateOnBoardingOtpHandler(_loginData));
                 _task = _handler!.StartAsync();
                 return false;
             default:
-                Restart(null, null);
+                Restart(null);
                 _errorMessage = result.ErrorMessage;
                 return false;
         }
@@ -84,7 +84,7 @@ public class LoginLogic : IDisposable
 
     public void Dispose()
     {
-        Restart(null, null);
+        Restart(null);
     }
 
     private void Start()
@@ -110,7 +110,7 @@ public class LoginLogic : IDisposable
                 _errorMessage = e.ErrorMessage;
             }
 
-            Restart(_factory.CreateHandler(_loginData), null);
+            Restart(_factory.CreateHandler(_loginData));
         }
 
         _task = _errorMessage == null ? _handler.StartAsync() : _handler.StartAsync(_errorMessage);
@@ -162,7 +162,7 @@ public class LoginLogic : IDisposable
         }
     }
 
-    private void Restart(ILoginHandler? handler, ErrorMessage? errorMessage)
+    private void Restart(ILoginHandler? handler)
     {
         _task = null;
         _handler?.Dispose();

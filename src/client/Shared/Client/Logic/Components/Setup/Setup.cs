@@ -49,6 +49,10 @@ public class Setup
         SelectedProfile = Profiles.Find(profile => profile.Id == _settingsManager.Profile) ?? Profiles.FirstOrDefault();
     }
 
+    /// The stored profile for the same Controller and identity provider, if there is one.
+    public Profile? FindSame(Profile profile) =>
+        Profiles.Find(p => p.ControllerUrl.Url == profile.ControllerUrl.Url && p.IdentityProvider.Name == profile.IdentityProvider.Name);
+
     public void Save(Profile profile)
     {
         if (!Profiles.Contains(profile)) Profiles.Add(profile);

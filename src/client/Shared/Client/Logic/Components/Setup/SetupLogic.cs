@@ -181,7 +181,7 @@ public class SetupLogic(Setup setup, SessionCollection sessionCollection, ISecur
             profile.Name = name ?? profile.Name;
             lock (_lock)
             {
-                var existing = setup.Profiles.Find(p => p.ControllerUrl.Url == profile.ControllerUrl.Url && p.IdentityProvider.Name == profile.IdentityProvider.Name);
+                var existing = setup.FindSame(profile);
                 if (existing != null)
                 {
                     error = null;
