@@ -38,9 +38,8 @@ public class RemedyAnswerTests(CollectiveFixture collective) : IClassFixture<Col
         await using var impostor = await CollectiveServer.StartAsync(CollectiveConfig.Parse(CollectiveFixture.Config));
         using var client = new ControllerClient();
 
-        client.ControllerApi.Initialize(new(impostor.ControllerUrl), collective.Server.CaCertificate);
-
-        Assert.True(Assert.Throws<CertificateInvalidException>(() => client.ControllerApi.FetchIdentityProviderByName("local")).CA);
+        Assert.True(Assert.Throws<CertificateInvalidException>(() =>
+            client.ControllerApi.Initialize(new(impostor.ControllerUrl), collective.Server.CaCertificate)).CA);
     }
 
     [Fact]

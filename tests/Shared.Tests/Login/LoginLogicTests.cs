@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.Controller;
@@ -31,6 +32,54 @@ public class LoginLogicTests(CollectiveFixture collective) : IClassFixture<Colle
         session.UntilSignedIn();
         Assert.Empty(session.ActionCenter.GetPendingConsumerActions());
         Assert.NotNull(session.Client.TokenProvider.ClaimsToken);
+    }
+
+    [Fact]
+    public void TheKeepMeSignedInPolicyDisabledKeepsNoCredentials()
+    {
+        collective.Server.Config.ClientSettings = new System.Text.Json.Nodes.JsonObject { ["keepMeSignedIn"] = "Disabled" };
+        try
+        {
+            using var session = new LoginSession(collective, new CredentialProvider { Name = "local" });
+            var form = session.Pending<AuthenticationLoginAction>();
+            (form.Username, form.Password, form.RememberMe) = ("alice", "alice-password", true);
+            form.SubmitInput();
+            session.UntilSignedIn();
+            Assert.Null(session.Client.SecureStorage.FetchCredentials(session.Profile.Id));
+        }
+        finally
+        {
+            collective.Server.Config.ClientSettings = null;
+        }
+    }
+
+    [Fact]
+    public void AControllerRefusingTheStoredCaShowsTheErrorOnceAnAnswerUntilItIsAccepted()
+    {
+        using var session = new LoginSession(collective, new CredentialProvider { Name = "local" });
+        using var otherCa = RSA.Create(2048);
+        var other = new CertificateRequest("CN=Other CA", otherCa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
+        session.Client.SecureStorage.StoreCaCertificate("127.0.0.1", Convert.ToBase64String(other.RawData));
+
+        var form = session.Pending<AuthenticationLoginAction>();
+        Assert.Equal(DisplayMessages.InvalidCertificateError, form.ErrorMessage.Message);
+        (form.Username, form.Password) = ("alice", "alice-password");
+        form.SubmitInput();
+        ControllerClient.Eventually(() => session.ActionCenter.GetPendingConsumerActions().OfType<AuthenticationLoginAction>()
+            .Any(again => !again.Authenticating && again.ErrorMessage != null), () => session.Tick());
+
+        var tries = 0;
+        session.ActionCenter.OnPendingConsumerActionsUpdated += () => tries++;
+        session.Tick();
+        session.Tick();
+        Assert.Equal(0, tries);
+
+        session.Client.SecureStorage.StoreCaCertificate("127.0.0.1", collective.Server.CaCertificate);
+        form = session.Pending<AuthenticationLoginAction>();
+        (form.Username, form.Password) = ("alice", "alice-password");
+        form.SubmitInput();
+        session.UntilSignedIn();
     }
 
     [Fact]

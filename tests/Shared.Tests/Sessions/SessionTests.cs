@@ -97,6 +97,7 @@ public class SessionTests(CollectiveFixture collective) : IClassFixture<Collecti
             s.LastUpdateTokens is { ErrorCode: null, EntitlementTokenId: { } renewed } && renewed != revoked));
 
         collective.Server.Config.InactivityTimeoutMinutes = 1;
+        collective.Server.Config.MessageOfTheDay = "Welcome";
         try
         {
             engine.Status.Logout(false);
@@ -107,10 +108,16 @@ public class SessionTests(CollectiveFixture collective) : IClassFixture<Collecti
             engine.UserSecondsIdle = 120;
             ControllerClient.Eventually(() => shown.ToList().Contains(Shared.Client.Resources.I18NHelper.Localize("Warning.SignOutAfterIdle")));
             Assert.Equal(ConnectionStatus.Idle, engine.Status.ConnectionStatus);
+
+            // The credentials are forgotten once; the next user sees only the message of their own sign-in.
+            engine.UserSecondsIdle = 0;
+            engine.SignIn("alice", "alice-password");
+            Assert.Single(engine.Status.GetPendingConsumerActions().OfType<MotdAction>());
         }
         finally
         {
             collective.Server.Config.InactivityTimeoutMinutes = 0;
+            collective.Server.Config.MessageOfTheDay = null;
         }
     }
 

@@ -75,6 +75,18 @@ public class UiTests(CollectiveFixture collective) : IClassFixture<CollectiveFix
     }
 
     [Fact]
+    public async Task AutomaticSamlSignInCompletesAtTheProvidersPage()
+    {
+        using var ui = new RunningUi(collective);
+        ui.Main.Call("setProvidedUrl", ui.ProfileUrl());
+        ui.Main.Model(m => UiConnection.Action(m, "AuthenticationLoginAction") != null);
+        ui.Main.Call("setAutoSaml", true);
+        ui.Main.Call("setMimeUrl", ui.ProfileUrl("sso", "saml"), true);
+        await Login.LoginSession.SignInAtProviderAsync((string)ui.Main.Next("samlLink", _ => true)["url"]!, "bob", "bob-password");
+        ui.Main.Model(m => (string?)m["status"] == "Connected");
+    }
+
+    [Fact]
     public async Task TheUiAnswersUserActionsShortcutsAndEntitlementsAndSavesLogs()
     {
         using var ui = new RunningUi(collective);

@@ -45,9 +45,11 @@ public class ControllerCoreApi
 
     public ControllerUrl ControllerUrl { get; private set; }
 
+    /// Builds the client pinned to the CA and makes the first contact with the Controller through it.
     public void Initialize(ControllerUrl controllerUrl, string caCertificate)
     {
         ReinitializeFetcher(controllerUrl, _apiVersion, caCertificate);
+        Send(HttpMethod.Get, "certificate-authority");
     }
 
     public void ReinitializeFetcher(ControllerUrl controllerUrl, int apiVersion, string caCertificate)

@@ -65,7 +65,15 @@ public class LoginLogic : IDisposable
         switch (result.LoginState)
         {
             case LoginState.NeedsProcessing:
-                _task = InitializeController() ? _handler!.ProcessAsync() : _handler!.StartAsync(_errorMessage);
+                if (InitializeController())
+                {
+                    _task = _handler!.ProcessAsync();
+                    return false;
+                }
+
+                Restart(_factory.CreateHandler(_loginData));
+                _task = _handler!.StartAsync(_errorMessage);
+                _errorMessage = null;
                 return false;
             case LoginState.LoggingIn:
                 Log.Info($"Signed in to {_profile.ToLogString()}.");
@@ -110,7 +118,11 @@ public class LoginLogic : IDisposable
                 _errorMessage = e.ErrorMessage;
             }
 
-            Restart(_factory.CreateHandler(_loginData));
+            // Without an error the attempt is still going on (a SAML or OIDC link was sent): keep its handler.
+            if (_errorMessage != null)
+            {
+                Restart(_factory.CreateHandler(_loginData));
+            }
         }
 
         _task = _errorMessage == null ? _handler.StartAsync() : _handler.StartAsync(_errorMessage);

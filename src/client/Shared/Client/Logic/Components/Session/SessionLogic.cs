@@ -668,6 +668,7 @@ namespace Shared.Client.Logic.Components.Session
         {
             var loginStatus = _loginLogic.Process(_logoutErrorMessage, _removeCredentialsOnLogout, currentTime);
             _logoutErrorMessage = null;
+            _removeCredentialsOnLogout = false;
             if(!loginStatus)
             {
                 return;
@@ -732,6 +733,7 @@ namespace Shared.Client.Logic.Components.Session
 
                     _userActionLifeCycleLogic = _connectedLogicFactory.CreateUserActionLifeCycleLogic(_loginData);
                     _userActionLifeCycleLogic.Consume(_loginData.Consumables);
+                    _loginData.Consumables.Clear();
 
                     _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic, _siteStatusProvider);
                     _clientAppLogic = _connectedLogicFactory.CreateClientAppLogic(_tokenProvider, _sitesLogic, _userActionLifeCycleLogic);

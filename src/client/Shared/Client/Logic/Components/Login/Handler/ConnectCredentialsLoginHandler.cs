@@ -44,7 +44,8 @@ public class ConnectCredentialsLoginHandler(IActionCenter actionCenter, AppSetti
         try
         {
             if (!LoginOrOnBoard()) return;
-            if (action.RememberMe || AppSettings.KeepCredentials || LoginData.ForceKeepMeSignedIn == Toggle.Enabled)
+            if (LoginData.ForceKeepMeSignedIn == Toggle.Enabled
+                || LoginData.ForceKeepMeSignedIn != Toggle.Disabled && (action.RememberMe || AppSettings.KeepCredentials))
             {
                 secureStorage.StoreCredentials(credentials, profileId);
             }
