@@ -45,7 +45,7 @@ public class UiTests(CollectiveFixture collective) : IClassFixture<CollectiveFix
         Assert.True((bool)settings["AutoStart"]! && (bool)settings["AutoSaml"]! && (bool)settings["KeepCredentials"]! && (bool)settings["PinCaching"]!);
 
         Assert.True((bool)ui.Main.Call("systemInformation", "en-US", "Linux", "device-1", new { name = "Firefox", version = "140" }, "localhost")!["success"]!);
-        Assert.True((bool)ui.Main.Call("verifyUserApproval")!["data"]!["approved"]!);
+        Assert.True((bool)ui.Main.Call("verifyUserApproval")!["success"]!);
         Assert.Equal(collective.Server.ControllerUrl.ToString(), (string?)ui.Main.Call("validateUrl", ui.ProfileUrl())!["data"]!["url"]);
         Assert.False((bool)ui.Main.Call("validateUrl", "http://plain.example.test/")!["success"]!);
     }

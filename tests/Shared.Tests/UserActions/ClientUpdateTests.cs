@@ -48,4 +48,16 @@ public class ClientUpdateTests
         ControllerClient.Eventually(() => results.Count == 4);
         Assert.Equal(UpdateClientState.Error, results[3].State);
     }
+
+    [Fact]
+    public void AnsweringAnUpdateStillDownloadingShowsAnError()
+    {
+        var actionCenter = new ActionCenter(new ShortcutHandler());
+        using var lifeCycle = new UserActionLifeCycleLogic(actionCenter, null!, null!, null!);
+        lifeCycle.Consume(new UpdateClientConsumable(new UpdateClientResult(UpdateClientState.Downloading)));
+        var action = Assert.IsType<NewClientUpdateAction>(actionCenter.GetPendingConsumerActions().Single());
+
+        action.Respond();
+        ControllerClient.Eventually(() => action.ErrorMessage != null && !action.Processing);
+    }
 }

@@ -1,6 +1,8 @@
+using System.Text.Json;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Utility.Json;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -8,6 +10,6 @@ public class GetEntitlementsContractLogic(EmptyContract contract) : EmpowerContr
 {
     protected override object? Process(EmptyContract contract, StatusProvider statusProvider, IActionCenter? actionCenter)
     {
-        return statusProvider.SessionDetailsHandler.GetEntitlementsContracts();
+        return JsonSerializer.SerializeToNode(statusProvider.SessionDetailsHandler.GetEntitlementsContracts(), Serializer.DefaultJson);
     }
 }

@@ -9,6 +9,6 @@ public class VerifyUserApprovalContractLogic(VerifyUserApprovalContract contract
     protected override object? Process(VerifyUserApprovalContract contract, StatusProvider statusProvider, IActionCenter? actionCenter)
     {
         statusProvider.SetupLogic.HasUserApproval = true;
-        return new { approved = true };
+        return null;
     }
 }

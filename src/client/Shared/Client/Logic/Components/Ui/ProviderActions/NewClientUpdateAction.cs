@@ -10,6 +10,7 @@ public class NewClientUpdateAction(UpdateClientResult result) : UserAction(null,
 
     public override void Respond()
     {
-        RespondWith(() => Result.StartUpdateAction(out var error) ? null : error ?? new ErrorMessage(Resources.DisplayMessages.InternalError));
+        ErrorMessage? error = null;
+        RespondWith(() => Result.StartUpdateAction?.Invoke(out error) == true ? null : error ?? new ErrorMessage(Resources.DisplayMessages.InternalError));
     }
 }
