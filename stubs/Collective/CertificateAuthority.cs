@@ -3,6 +3,7 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 
 namespace Collective;
 
@@ -64,6 +65,22 @@ internal sealed class CertificateAuthority : IDisposable
         catch (Exception e) when (e is FormatException or CryptographicException or InvalidOperationException)
         {
             return null;
+        }
+    }
+
+    /// True when signature (base64) is the RSA-SHA256 signature of the text (UTF-8) by the certificate's (base64 DER) key.
+    public static bool IsSignedBy(string? base64Der, string text, string? signature)
+    {
+        try
+        {
+            using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(base64Der ?? ""));
+            using var key = certificate.GetRSAPublicKey();
+            return key is not null && key.VerifyData(Encoding.UTF8.GetBytes(text), Convert.FromBase64String(signature ?? ""),
+                HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException)
+        {
+            return false;
         }
     }
 

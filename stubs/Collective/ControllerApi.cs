@@ -100,7 +100,7 @@ internal sealed class ControllerApi(CollectiveServer server)
         // A current claims token of the same user keeps its remedies.
         var current = BearerPayload(context);
         var remedies = Jwt.Text(current?["username"]) == username ? current?["claims"]?["remedies"] as JsonObject : null;
-        return AuthenticationData(provider, request.DeviceId!, username, user, cookie, remedies);
+        return AuthenticationData(provider, request.DeviceId!, request.Certificate, username, user, cookie, remedies);
     }
 
     private IResult InitializeOtp(AuthenticationRequest request)
@@ -131,7 +131,7 @@ internal sealed class ControllerApi(CollectiveServer server)
             _onBoardingCookies[(username, request.DeviceId!)] = cookie;
         }
 
-        return AuthenticationData(provider, request.DeviceId!, username, user, cookie, null);
+        return AuthenticationData(provider, request.DeviceId!, request.Certificate, username, user, cookie, null);
     }
 
     private IResult Authorize(AuthorizationRequest request, HttpContext context)
@@ -231,7 +231,9 @@ internal sealed class ControllerApi(CollectiveServer server)
         var user = TokenUser(context);
         var accepted = request.SamlToken is not null
             ? Jwt.Text(server.VerifyJwt(request.SamlToken)?["username"]) == Jwt.Text(ClaimsToken(context)["username"])
-            : user is not null && request.Password is not null && request.Password == user.Password;
+            : request.SignedData is not null
+                ? CertificateAuthority.IsSignedBy(Jwt.Text(ClaimsToken(context)["certificate"]), request.ClaimSuffix, request.SignedData)
+                : user is not null && request.Password is not null && request.Password == user.Password;
         return accepted ? Remedied(context, request.ClaimSuffix) : CollectiveServer.Error(401, InvalidCredentials);
     }
 
@@ -320,7 +322,9 @@ internal sealed class ControllerApi(CollectiveServer server)
                 return username.Length > 0 ? null : CollectiveServer.Error(401, "Invalid identity provider token", failureType);
 
             case IdentityProviderType.Certificate:
-                var names = server.Authority.CommonNamesIfIssued(request.Certificate);
+                var names = CertificateAuthority.IsSignedBy(request.Certificate, request.DeviceId, request.SignedData)
+                    ? server.Authority.CommonNamesIfIssued(request.Certificate)
+                    : null;
                 username = names?.FirstOrDefault(name => FindUser(name) is not null) ?? names?.LastOrDefault() ?? "";
                 user = FindUser(username);
                 username = user?.Username ?? username;
@@ -339,7 +343,7 @@ internal sealed class ControllerApi(CollectiveServer server)
         }
     }
 
-    private IResult AuthenticationData(IdentityProviderConfig provider, string deviceId, string username,
+    private IResult AuthenticationData(IdentityProviderConfig provider, string deviceId, string? certificate, string username,
         UserConfig? user, string? onBoardingCookie, JsonObject? remedies)
     {
         var userClaims = new JsonObject { ["username"] = username };
@@ -354,6 +358,7 @@ internal sealed class ControllerApi(CollectiveServer server)
             ["dn"] = $"CN={deviceId},CN={username},OU={provider.Name}",
             ["providerName"] = provider.Name,
             ["deviceId"] = deviceId,
+            ["certificate"] = provider.Type == IdentityProviderType.Certificate ? certificate : null, // its key signs remedy answers
             ["claims"] = new JsonObject { ["user"] = userClaims, ["remedies"] = remedies?.DeepClone() ?? new JsonObject() },
         }, Config.ClaimsTokenLifetimeSeconds);
         return Results.Json(new

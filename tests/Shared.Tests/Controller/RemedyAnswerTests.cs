@@ -1,7 +1,10 @@
 using Collective;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
+using Shared.Client.Tokens;
 using Shared.Ssl.Exceptions;
 using Xunit;
 
@@ -30,6 +33,24 @@ public class RemedyAnswerTests(CollectiveFixture collective) : IClassFixture<Col
         Assert.Equal(DisplayMessages.InvalidPassword, error.Message);
         Assert.True(client.ControllerApi.ValidateEnterPassword(new EnterPasswordInfo(remedy) { Password = "alice-password" }, out _));
         Assert.NotEqual(afterOtp, client.TokenProvider.ClaimsToken!.Info.TokenId);
+    }
+
+    [Fact]
+    public void ACertificateUsersPasswordAnswerIsSignedWithTheCertificate()
+    {
+        using var issuer = new ControllerClient();
+        issuer.LoginApi.Login(issuer.Initialize(collective.ControllerUrl, collective.Server.CaFingerprint, "local", "alice", "alice-password"),
+            new AuthenticationDisplayMessages());
+        using var client = new ControllerClient();
+        client.LoginApi.InitializeController(collective.ControllerUrl, collective.Server.CaFingerprint, "certificate", null, out var provider, out _, out _);
+        var certificate = new SecureCertificate("alice.p12", Convert.FromBase64String(issuer.CertificateProvider.VpnCertificate));
+        ((CertificateProvider)provider).SecureCertificate = certificate;
+        client.LoginApi.Login(new LoginData { ControllerUrl = collective.ControllerUrl, IdentityProvider = provider }, new AuthenticationDisplayMessages());
+        var remedy = new RemedyProperties("mfa", Guid.NewGuid(), "MFA");
+
+        Assert.False(client.ControllerApi.ValidateEnterPassword(new EnterPasswordInfo(remedy) { SignedData = certificate.Sign("other") }, out var error));
+        Assert.Equal(DisplayMessages.CertificateFailed, error.Message);
+        Assert.True(client.ControllerApi.ValidateEnterPassword(new EnterPasswordInfo(remedy) { SignedData = certificate.Sign("mfa") }, out _));
     }
 
     [Fact]

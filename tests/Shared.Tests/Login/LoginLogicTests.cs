@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.Controller;
@@ -54,6 +55,23 @@ public class LoginLogicTests(CollectiveFixture collective) : IClassFixture<Colle
         form.SubmitInput();
         session.UntilSignedIn();
         Assert.Equal("alice", session.Client.TokenProvider.ClaimsToken!.Info.Username);
+    }
+
+    [Fact]
+    public void ACertificateNotFromTheControllersCaIsRefusedAsSuch()
+    {
+        using var session = new LoginSession(collective, new CertificateProvider { Name = "certificate" });
+        using var key = RSA.Create(2048);
+        using var selfSigned = new CertificateRequest("CN=alice", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var certificates = Directory.CreateDirectory(Path.Combine(session.Client.DataFolder, "certificates")).FullName;
+        File.WriteAllBytes(Path.Combine(certificates, "self.p12"), selfSigned.Export(X509ContentType.Pkcs12));
+
+        var form = session.Pending<CertificateLoginAction>();
+        form.Thumbprint = "self.p12";
+        form.SubmitInput();
+        ControllerClient.Eventually(() => form.ErrorMessage != null, () => session.Tick());
+        Assert.Equal(DisplayMessages.CertificateFailed, form.ErrorMessage.Message);
     }
 
     [Fact]

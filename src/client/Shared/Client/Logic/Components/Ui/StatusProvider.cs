@@ -324,7 +324,7 @@ namespace Shared.Client.Logic.Components.Ui
                 var identityProvider = _sessionCollection.SelectedProfile?.IdentityProvider;
                 if (identityProvider is CertificateProvider provider)
                 {
-                    provider.SecureCertificate.RemoveCertificatePin();
+                    provider.SecureCertificate?.RemoveCertificatePin();
                 }
             }
 

@@ -13,7 +13,7 @@ namespace Shared.Client.Logic.Components.Login.Handler;
 /// Sign-in with a client certificate: the user chooses one of the device's certificates and gives its PIN.
 public class ConnectCertificateLoginHandler(IActionCenter actionCenter, AppSettings appSettings, IControllerLoginApi controllerLoginApi,
     LoginData loginData, CertificateProvider provider, IConfiguratorManager configuratorManager)
-    : ConnectLoginHandler<CertificateLoginAction>(actionCenter, appSettings, controllerLoginApi, loginData, new AuthenticationDisplayMessages())
+    : ConnectLoginHandler<CertificateLoginAction>(actionCenter, appSettings, controllerLoginApi, loginData, new CertificateAuthenticationDisplayMessages())
 {
     private List<SecureCertificate> _certificates = new();
 
@@ -28,7 +28,7 @@ public class ConnectCertificateLoginHandler(IActionCenter actionCenter, AppSetti
         action.Certificates = _certificates.Select(certificate => certificate.Name).ToList();
         var chosen = provider.SecureCertificate ?? configured;
         action.Thumbprint = chosen?.Name;
-        action.Pin = chosen?.Pin;
+        _certificates.Find(certificate => certificate.Name == chosen?.Name)?.Pin = chosen?.Pin;
     }
 
     protected override void HandleInput(CertificateLoginAction action)
@@ -41,7 +41,8 @@ public class ConnectCertificateLoginHandler(IActionCenter actionCenter, AppSetti
             return;
         }
 
-        var certificate = _certificates.Find(c => c.Name == action.Thumbprint);
+        var certificate = _certificates.Find(c => c.Name == action.Thumbprint)
+            ?? configuratorManager.GetLocalComputerCertificates().Find(c => c.Name == action.Thumbprint);
         if (certificate == null)
         {
             action.ErrorMessage = new ErrorMessage(DisplayMessages.CertificateFailed);
