@@ -50,6 +50,10 @@ public sealed class CollectiveFixture : IAsyncLifetime
     public async Task DisposeAsync() => await Server.DisposeAsync();
 
     public ControllerUrl ControllerUrl => new(Server.ControllerUrl);
+
+    /// The profile link a user is given for this Collective.
+    public string ProfileUrl(string name = "office", string provider = "local") =>
+        $"{Server.ControllerUrl}?fingerprint={Server.CaFingerprint}&provider={provider}&name={name}";
 }
 
 /// The client's Controller parts of one session, built on a fresh data folder.
@@ -88,7 +92,28 @@ public sealed class ControllerClient : IDisposable
         return new LoginData { ControllerUrl = url, IdentityProvider = provider };
     }
 
-    public void Dispose() => Directory.Delete(DataFolder, true);
+    public void Dispose() => DeleteFolder(DataFolder);
+
+    /// Removes a test's data folder; a log line written meanwhile may keep it.
+    public static void DeleteFolder(string folder)
+    {
+        try
+        {
+            Directory.Delete(folder, true);
+        }
+        catch (IOException)
+        {
+            // The temporary folder stays.
+        }
+    }
+
+    /// Waits (ticking, where given) until an action of the given kind waits for the user.
+    public static T Pending<T>(Func<List<Shared.Client.Logic.Components.Ui.Interfaces.IAction>> actions, System.Action? tick = null) where T : class
+    {
+        T? action = null;
+        Eventually(() => (action = actions().OfType<T>().FirstOrDefault()) != null, tick);
+        return action!;
+    }
 
     /// Waits until the condition holds, as the logic thread would find it on a later tick.
     public static void Eventually(Func<bool> condition, System.Action? tick = null)

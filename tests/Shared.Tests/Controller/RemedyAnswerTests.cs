@@ -13,7 +13,7 @@ namespace Shared.Tests.Controller;
 public class RemedyAnswerTests(CollectiveFixture collective) : IClassFixture<CollectiveFixture>
 {
     [Fact]
-    public void OtpAndPasswordAnswersGetANewClaimsToken()
+    public void PasswordAnswersGetANewClaimsToken()
     {
         using var client = new ControllerClient();
         var loginData = client.Initialize(collective.ControllerUrl, collective.Server.CaFingerprint, "local", "alice", "alice-password");
@@ -21,18 +21,10 @@ public class RemedyAnswerTests(CollectiveFixture collective) : IClassFixture<Col
         var remedy = new RemedyProperties("mfa", Guid.NewGuid(), "MFA");
 
         var signedIn = client.TokenProvider.ClaimsToken!.Info.TokenId;
-        Assert.Throws<ErrorMessageException>(() =>
-            client.ControllerApi.ValidateOtp(loginData.IdentityProvider, new OtpRequestInformation(remedy) { Otp = "000000" }, () => false));
-        Assert.Equal(signedIn, client.TokenProvider.ClaimsToken!.Info.TokenId);
-
-        client.ControllerApi.ValidateOtp(loginData.IdentityProvider, new OtpRequestInformation(remedy) { Otp = "123456" }, () => false);
-        var afterOtp = client.TokenProvider.ClaimsToken!.Info.TokenId;
-        Assert.NotEqual(signedIn, afterOtp);
-
         Assert.False(client.ControllerApi.ValidateEnterPassword(new EnterPasswordInfo(remedy) { Password = "wrong" }, out var error));
         Assert.Equal(DisplayMessages.InvalidPassword, error.Message);
         Assert.True(client.ControllerApi.ValidateEnterPassword(new EnterPasswordInfo(remedy) { Password = "alice-password" }, out _));
-        Assert.NotEqual(afterOtp, client.TokenProvider.ClaimsToken!.Info.TokenId);
+        Assert.NotEqual(signedIn, client.TokenProvider.ClaimsToken!.Info.TokenId);
     }
 
     [Fact]

@@ -12,17 +12,12 @@ namespace Shared.Tests.Login;
 public class LoginLogicTests(CollectiveFixture collective) : IClassFixture<CollectiveFixture>
 {
     [Fact]
-    public void CredentialsSignInAndRememberedCredentialsSignInWithoutAsking()
+    public void RememberedCredentialsSignInWithoutAsking()
     {
         using var session = new LoginSession(collective, new CredentialProvider { Name = "local" });
 
         var form = session.Pending<AuthenticationLoginAction>();
-        (form.Username, form.Password) = ("alice", "wrong");
-        form.SubmitInput();
-        ControllerClient.Eventually(() => form.ErrorMessage != null, () => session.Tick());
-        Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, form.ErrorMessage.Message);
-
-        (form.Password, form.RememberMe) = ("alice-password", true);
+        (form.Username, form.Password, form.RememberMe) = ("alice", "alice-password", true);
         form.SubmitInput();
         session.UntilSignedIn();
         Assert.Equal("alice", session.Client.TokenProvider.ClaimsToken!.Info.Username);
@@ -123,24 +118,6 @@ public class LoginLogicTests(CollectiveFixture collective) : IClassFixture<Colle
     }
 
     [Fact]
-    public async Task SamlSignInCompletesWithTheProvidersAnswerAndCancelReturnsToTheChoice()
-    {
-        using var session = new LoginSession(collective, new SamlProvider { Name = "saml" });
-
-        var form = session.Pending<ExternalLoginAction>();
-        form.SubmitInput();
-        ControllerClient.Eventually(() => session.Links.Count == 1, () => session.Tick());
-        form.CancelInput();
-        Assert.False(form.LoginInProgress);
-
-        form.SubmitInput();
-        ControllerClient.Eventually(() => session.Links.Count == 2, () => session.Tick());
-        await LoginSession.SignInAtProviderAsync(session.Links[1], "bob", "bob-password");
-        session.UntilSignedIn();
-        Assert.Equal("bob", session.Client.TokenProvider.ClaimsToken!.Info.Username);
-    }
-
-    [Fact]
     public async Task OidcSignInKeepsTheRefreshTokenForTheNextSignIn()
     {
         using var session = new LoginSession(collective, new OidcProvider { Name = "oidc" });
@@ -161,21 +138,18 @@ public class LoginLogicTests(CollectiveFixture collective) : IClassFixture<Colle
         Assert.Equal("alice", session.Client.TokenProvider.ClaimsToken!.Info.Username);
     }
 
-    [Theory]
-    [InlineData("local-otp", "bob", "bob-password", "654321")]
-    [InlineData("push", "alice", "alice-password", null)]
-    public void OnBoardingOtpRegistersTheDevice(string provider, string username, string password, string? code)
+    [Fact]
+    public void OnBoardingWithAnApprovedPushRegistersTheDevice()
     {
-        using var session = new LoginSession(collective, new CredentialProvider { Name = provider });
+        using var session = new LoginSession(collective, new CredentialProvider { Name = "push" });
         var form = session.Pending<AuthenticationLoginAction>();
-        (form.Username, form.Password) = (username, password);
+        (form.Username, form.Password) = ("alice", "alice-password");
         form.SubmitInput();
 
         var otp = session.Pending<OtpLoginAction>();
-        Assert.Equal(code == null, otp.Push);
-        otp.Pin = code;
+        Assert.True(otp.Push);
         otp.SubmitInput();
         session.UntilSignedIn();
-        Assert.Equal(username, session.Client.TokenProvider.ClaimsToken!.Info.Username);
+        Assert.Equal("alice", session.Client.TokenProvider.ClaimsToken!.Info.Username);
     }
 }

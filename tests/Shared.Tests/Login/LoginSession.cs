@@ -47,12 +47,7 @@ public sealed class LoginSession : IDisposable
     public bool Tick() => _logic.Process(null, false, Time.GetTimeInSecondsSinceStart());
 
     /// Ticks until the action of the given kind waits for the user.
-    public T Pending<T>() where T : class
-    {
-        T? action = null;
-        ControllerClient.Eventually(() => (action = ActionCenter.GetPendingConsumerActions().OfType<T>().FirstOrDefault()) != null, () => Tick());
-        return action!;
-    }
+    public T Pending<T>() where T : class => ControllerClient.Pending<T>(ActionCenter.GetPendingConsumerActions, () => Tick());
 
     public void UntilSignedIn() => ControllerClient.Eventually(Tick);
 

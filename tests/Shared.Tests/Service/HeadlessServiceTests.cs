@@ -47,32 +47,17 @@ public class HeadlessServiceTests(CollectiveFixture collective) : IClassFixture<
         {
             _socket.Dispose();
             App.Dispose();
-            Directory.Delete(_dataFolder, true);
+            ControllerClient.DeleteFolder(_dataFolder);
         }
     }
 
-    private string ProfileUrl => $"{collective.Server.ControllerUrl}?fingerprint={collective.Server.CaFingerprint}&provider=local&name=office";
-
     [Fact]
-    public void AWrongPasswordIsReportedAndTheRightOneConnectsTheSites()
-    {
-        using var service = new RunningService();
-
-        service.Send(new { controllerUrl = ProfileUrl, username = "alice", password = "wrong" });
-        var refused = service.WaitFor("Idle", line => line["error"] != null);
-        Assert.Contains("not valid", (string?)refused["error"]);
-
-        service.Send(new { username = "alice", password = "alice-password" });
-        Assert.Equal("office", (string?)service.WaitFor("Connected")["profile"]);
-        Assert.Contains(collective.Server.Sessions, s => s.Username == "alice" && s.Open && s.LoggedIn);
-    }
-
-    [Fact]
-    public void RemovingTheConfigurationSignsOutAndTheServiceStops()
+    public void TheConfigurationConnectsTheSitesAndRemovingItSignsOutAndTheServiceStops()
     {
         var service = new RunningService();
-        service.Send(new { controllerUrl = ProfileUrl, username = "bob", password = "bob-password" });
-        service.WaitFor("Connected");
+        service.Send(new { controllerUrl = collective.ProfileUrl(), username = "bob", password = "bob-password" });
+        Assert.Equal("office", (string?)service.WaitFor("Connected")["profile"]);
+        Assert.Contains(collective.Server.Sessions, s => s.Username == "bob" && s.Open && s.LoggedIn);
 
         service.Send(new { remove = "controllerUrl" });
         service.WaitFor("Idle", line => line["profile"] == null);

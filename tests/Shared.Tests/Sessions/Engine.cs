@@ -15,12 +15,10 @@ namespace Shared.Tests.Sessions;
 /// The engine as the program builds it on a data folder, its logic thread running.
 public sealed class Engine : IDisposable, IClientIdleLogic
 {
-    private readonly CollectiveFixture _collective;
     private readonly LongThreadHandle _thread;
 
-    public Engine(CollectiveFixture collective, ClientType clientType = ClientType.Engine, string? vpnDriverSocket = null)
+    public Engine(ClientType clientType = ClientType.Engine, string? vpnDriverSocket = null)
     {
-        _collective = collective;
         if (vpnDriverSocket != null)
         {
             File.WriteAllText(Path.Combine(DataFolder, "settings.json"), new System.Text.Json.Nodes.JsonObject { ["VpnDriverSocket"] = vpnDriverSocket }.ToJsonString());
@@ -40,15 +38,7 @@ public sealed class Engine : IDisposable, IClientIdleLogic
     /// How long the user has been idle, as the OS would tell.
     public int UserSecondsIdle { get; set; }
 
-    public string ProfileUrl(string name, string provider = "local") =>
-        $"{_collective.Server.ControllerUrl}?fingerprint={_collective.Server.CaFingerprint}&provider={provider}&name={name}";
-
-    public T Pending<T>() where T : class
-    {
-        T? action = null;
-        ControllerClient.Eventually(() => (action = Status.GetPendingConsumerActions().OfType<T>().FirstOrDefault()) != null);
-        return action!;
-    }
+    public T Pending<T>() where T : class => ControllerClient.Pending<T>(Status.GetPendingConsumerActions);
 
     public void SignIn(string username, string password)
     {
@@ -68,13 +58,6 @@ public sealed class Engine : IDisposable, IClientIdleLogic
         Status.Shutdown();
         _thread.Wait();
         BusinessLogic.Dispose();
-        try
-        {
-            Directory.Delete(DataFolder, true);
-        }
-        catch (IOException)
-        {
-            // A log line written meanwhile; the temporary folder stays.
-        }
+        ControllerClient.DeleteFolder(DataFolder);
     }
 }

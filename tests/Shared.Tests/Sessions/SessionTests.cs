@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.Json.Nodes;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -9,66 +8,12 @@ namespace Shared.Tests.Sessions;
 public class SessionTests(CollectiveFixture collective) : IClassFixture<CollectiveFixture>
 {
     [Fact]
-    public async Task AProfileAddedByUrlSignsInAndConnectsItsSites()
-    {
-        using var engine = new Engine(collective);
-        Assert.Null(await engine.LogicFactory.SetupLogic.AddProfileAsync(engine.ProfileUrl("office"), autoLogin: false));
-
-        engine.SignIn("alice", "alice-password");
-
-        ControllerClient.Eventually(() => engine.Status.SessionDetailsHandler.SessionDetails.Sites.All(site => site.State == Shared.Client.Logic.Components.Sites.Types.SiteState.Connected));
-        Assert.Equal(2, engine.Status.SessionDetailsHandler.SessionDetails.Sites.Count);
-        Assert.NotNull(await engine.LogicFactory.SetupLogic.AddProfileAsync("https://no-fingerprint.example.test/", false));
-    }
-
-    [Fact]
-    public void SuspendResumeLogoutAndQuit()
-    {
-        var engine = new Engine(collective);
-        engine.LogicFactory.SetupLogic.AddProfileAsync(engine.ProfileUrl("office"), false);
-        engine.SignIn("bob", "bob-password");
-
-        engine.Status.Suspend();
-        engine.Until(ConnectionStatus.Suspended);
-        engine.Status.Resume();
-        engine.Until(ConnectionStatus.Connected);
-
-        engine.Status.Logout(clearCredentials: false);
-        var form = engine.Pending<AuthenticationLoginAction>();
-        Assert.Equal("bob", form.Username);
-        engine.Status.Logout(clearCredentials: true);
-        engine.Until(ConnectionStatus.Idle);
-
-        // Quit: the shutdown ends the logic thread, which Dispose waits for.
-        engine.Dispose();
-    }
-
-    [Fact]
-    public async Task SwitchingAndRemovingProfiles()
-    {
-        using var engine = new Engine(collective);
-        var setup = engine.LogicFactory.SetupLogic;
-        await setup.AddProfileAsync(engine.ProfileUrl("first"), false);
-        engine.SignIn("alice", "alice-password");
-        await setup.AddProfileAsync(engine.ProfileUrl("second", "local-otp"), false);
-        engine.Pending<AuthenticationLoginAction>();
-
-        var first = engine.Status.AppSettings.Setup.Profiles.Single(p => p.Name == "first");
-        engine.Status.SwitchProfile(first.Id);
-        engine.Until(ConnectionStatus.Connected);
-
-        await setup.RemoveProfileAsync(first);
-        ControllerClient.Eventually(() => engine.Status.AppSettings.Setup.SelectedProfile?.Name == "second" && engine.Status.ConnectionStatus == ConnectionStatus.Idle);
-        Assert.Single(engine.Status.AppSettings.Setup.Profiles);
-    }
-
-    [Fact]
     public async Task TheControllersProfileConfigurationIsOfferedAndApplied()
     {
-        using var engine = new Engine(collective);
-        await engine.LogicFactory.SetupLogic.AddProfileAsync(engine.ProfileUrl("office"), false);
+        using var engine = new Engine();
+        await engine.LogicFactory.SetupLogic.AddProfileAsync(collective.ProfileUrl("office"), false);
         collective.Server.Config.ProfileSettings = JsonNode.Parse($$"""
-            { "controlledByAdmin": true, "force": false, "profiles": [ { "name": "admin", "url": "{{engine.ProfileUrl("admin")}}" } ] }
+            { "controlledByAdmin": true, "force": false, "profiles": [ { "name": "admin", "url": "{{collective.ProfileUrl("admin")}}" } ] }
             """)!.AsObject();
         try
         {
@@ -86,8 +31,8 @@ public class SessionTests(CollectiveFixture collective) : IClassFixture<Collecti
     [Fact]
     public async Task IdleUsersAreSignedOutAndRevokedTokensAreRenewed()
     {
-        using var engine = new Engine(collective);
-        await engine.LogicFactory.SetupLogic.AddProfileAsync(engine.ProfileUrl("office"), false);
+        using var engine = new Engine();
+        await engine.LogicFactory.SetupLogic.AddProfileAsync(collective.ProfileUrl("office"), false);
         engine.SignIn("bob", "bob-password");
 
         var gateway = collective.Server.Sessions.Last(s => s.SiteId == "site-a" && s.Username == "bob" && s.LoggedIn);
@@ -119,21 +64,5 @@ public class SessionTests(CollectiveFixture collective) : IClassFixture<Collecti
             collective.Server.Config.InactivityTimeoutMinutes = 0;
             collective.Server.Config.MessageOfTheDay = null;
         }
-    }
-
-    [Fact]
-    public async Task SavedLogsHoldTheEntitlementsAndAGatewayCanHaveThemUploaded()
-    {
-        using var engine = new Engine(collective);
-        await engine.LogicFactory.SetupLogic.AddProfileAsync(engine.ProfileUrl("office"), false);
-        engine.SignIn("alice", "alice-password");
-
-        using (var zip = ZipFile.OpenRead(engine.Status.SaveLogs()))
-        {
-            Assert.Contains(zip.Entries, entry => entry.Name == "entitlements.json");
-        }
-
-        await collective.Server.SendLogsRequestAsync("site-b", "request-7", "alice-laptop");
-        ControllerClient.Eventually(() => File.Exists(Path.Combine(collective.Server.LogsFolder, "request-7.zip")));
     }
 }

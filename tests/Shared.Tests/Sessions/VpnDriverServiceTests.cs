@@ -11,8 +11,8 @@ public class VpnDriverServiceTests(CollectiveFixture collective) : IClassFixture
     {
         var socket = Path.Combine(Directory.CreateTempSubdirectory("vpn-driver-").FullName, "driver.sock");
         using var driver = new VpnDriverServer(socket);
-        using var engine = new Engine(collective, vpnDriverSocket: socket);
-        await engine.LogicFactory.SetupLogic.AddProfileAsync(engine.ProfileUrl("office"), false);
+        using var engine = new Engine(vpnDriverSocket: socket);
+        await engine.LogicFactory.SetupLogic.AddProfileAsync(collective.ProfileUrl("office"), false);
 
         engine.SignIn("alice", "alice-password");
         ControllerClient.Eventually(() => collective.Server.Sessions.Count(s => s.Username == "alice" && s.Open && s.LoggedIn) == 2 &&

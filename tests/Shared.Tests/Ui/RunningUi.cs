@@ -32,13 +32,10 @@ public sealed class RunningUi : IDisposable
 
     public UiConnection Connect() => new(SocketPath);
 
-    public string ProfileUrl(string name = "office", string provider = "local") =>
-        $"{Collective.Server.ControllerUrl}?fingerprint={Collective.Server.CaFingerprint}&provider={provider}&name={name}";
-
     /// Adds the profile and signs in with its form, as a user does.
     public void SignIn(string username, string password, string provider = "local")
     {
-        Main.Call("setProvidedUrl", ProfileUrl(provider: provider));
+        Main.Call("setProvidedUrl", Collective.ProfileUrl(provider: provider));
         Main.Model(m => UiConnection.Action(m, "AuthenticationLoginAction") != null);
         Main.Call("loginCredentials", username, password, false, false);
     }
@@ -48,13 +45,6 @@ public sealed class RunningUi : IDisposable
         Main.Dispose();
         _app.Dispose();
         _thread.Wait();
-        try
-        {
-            Directory.Delete(DataFolder, true);
-        }
-        catch (IOException)
-        {
-            // A log line written meanwhile; the temporary folder stays.
-        }
+        ControllerClient.DeleteFolder(DataFolder);
     }
 }

@@ -31,9 +31,10 @@ public sealed class UiConnection : IDisposable
 
     public List<JsonObject> Notifications { get; } = new();
 
-    /// The answer's result; a refused call gives its error object.
+    /// The answer's result; a refused call gives its error object. Later waits see only the notifications sent after the call.
     public JsonNode? Call(string method, params object?[] parameters)
     {
+        lock (Notifications) Notifications.Clear();
         var id = Interlocked.Increment(ref _id);
         _writer.WriteLine(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method,
             ["params"] = System.Text.Json.JsonSerializer.SerializeToNode(parameters) }.ToJsonString());

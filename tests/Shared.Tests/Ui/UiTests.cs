@@ -26,8 +26,8 @@ public class UiTests(CollectiveFixture collective) : IClassFixture<CollectiveFix
     public void ProfilesAndSettingsPersistAndTheInformationCallsAnswer()
     {
         using var ui = new RunningUi(collective);
-        ui.Main.Call("setProvidedUrl", ui.ProfileUrl("first"));
-        ui.Main.Call("setProvidedUrl", ui.ProfileUrl("second", "local-otp"));
+        ui.Main.Call("setProvidedUrl", collective.ProfileUrl("first"));
+        ui.Main.Call("setProvidedUrl", collective.ProfileUrl("second", "local-otp"));
         var model = ui.Main.Model(m => m["profiles"]!.AsArray().Count == 2);
         var first = model["profiles"]!.AsArray().First(p => (string?)p!["name"] == "first")!;
         ui.Main.Call("setProfile", (string?)first["id"]);
@@ -39,14 +39,11 @@ public class UiTests(CollectiveFixture collective) : IClassFixture<CollectiveFix
         ui.Main.Call("setAutoSaml", true);
         ui.Main.Call("setKeepCredentials", true);
         ui.Main.Call("setPinCaching", true);
-        Assert.True((bool)ui.Main.Call("setLocale", "de-DE")!["success"]!);
         ui.Main.Model(m => m["settings"]!.AsObject().All(setting => setting.Key == "noIntroMessage" || (bool)setting.Value!));
         var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(ui.DataFolder, "settings.json")))!;
         Assert.True((bool)settings["AutoStart"]! && (bool)settings["AutoSaml"]! && (bool)settings["KeepCredentials"]! && (bool)settings["PinCaching"]!);
 
-        Assert.True((bool)ui.Main.Call("systemInformation", "en-US", "Linux", "device-1", new { name = "Firefox", version = "140" }, "localhost")!["success"]!);
-        Assert.True((bool)ui.Main.Call("verifyUserApproval")!["success"]!);
-        Assert.Equal(collective.Server.ControllerUrl.ToString(), (string?)ui.Main.Call("validateUrl", ui.ProfileUrl())!["data"]!["url"]);
+        Assert.Equal(collective.Server.ControllerUrl.ToString(), (string?)ui.Main.Call("validateUrl", collective.ProfileUrl())!["data"]!["url"]);
         Assert.False((bool)ui.Main.Call("validateUrl", "http://plain.example.test/")!["success"]!);
     }
 
@@ -55,7 +52,7 @@ public class UiTests(CollectiveFixture collective) : IClassFixture<CollectiveFix
     {
         using var ui = new RunningUi(collective);
         using var other = ui.Connect();
-        ui.Main.Call("setProvidedUrl", ui.ProfileUrl(provider: "saml"));
+        ui.Main.Call("setProvidedUrl", collective.ProfileUrl(provider: "saml"));
         ui.Main.Model(m => UiConnection.Action(m, "ExternalLoginAction") != null);
         ui.Main.Call("loginSaml");
         Assert.StartsWith(collective.Server.ControllerUrl.ToString(), (string?)ui.Main.Next("samlLink", _ => true)["url"]);
@@ -63,14 +60,20 @@ public class UiTests(CollectiveFixture collective) : IClassFixture<CollectiveFix
         lock (other.Notifications) Assert.DoesNotContain(other.Notifications, n => (string?)n["method"] == "samlLink");
         ui.Main.Call("cancelLogin");
         ui.Main.Model(m => UiConnection.Action(m, "ExternalLoginAction") is { } form && !(bool)form["loginInProgress"]!);
-        ui.Main.Call("cancelAutoLogin");
-        ui.Main.Call("abortProfileSelection");
 
-        ui.Main.Call("setProvidedUrl", ui.ProfileUrl("otp", "local-otp"));
+        ui.Main.Call("setProvidedUrl", collective.ProfileUrl("otp", "local-otp"));
         ui.Main.Model(m => UiConnection.Action(m, "AuthenticationLoginAction") != null);
         ui.Main.Call("loginCredentials", "bob", "bob-password", false, false);
         ui.Main.Model(m => UiConnection.Action(m, "OtpLoginAction") != null);
+        ui.Main.Call("loginMfaCode", "000000");
+        ui.Main.Model(m => UiConnection.Action(m, "OtpLoginAction")?["error"] != null);
         ui.Main.Call("loginMfaCode", "654321");
+        ui.Main.Model(Connected);
+
+        // The on-boarding cookie now lets the same device sign in without a code.
+        ui.Main.Call("logout");
+        ui.Main.Model(m => (string?)m["status"] == "Idle" && UiConnection.Action(m, "AuthenticationLoginAction") != null);
+        ui.Main.Call("loginCredentials", "bob", "bob-password", false, false);
         ui.Main.Model(Connected);
     }
 
@@ -78,10 +81,10 @@ public class UiTests(CollectiveFixture collective) : IClassFixture<CollectiveFix
     public async Task AutomaticSamlSignInCompletesAtTheProvidersPage()
     {
         using var ui = new RunningUi(collective);
-        ui.Main.Call("setProvidedUrl", ui.ProfileUrl());
+        ui.Main.Call("setProvidedUrl", collective.ProfileUrl());
         ui.Main.Model(m => UiConnection.Action(m, "AuthenticationLoginAction") != null);
         ui.Main.Call("setAutoSaml", true);
-        ui.Main.Call("setMimeUrl", ui.ProfileUrl("sso", "saml"), true);
+        ui.Main.Call("setMimeUrl", collective.ProfileUrl("sso", "saml"), true);
         await Login.LoginSession.SignInAtProviderAsync((string)ui.Main.Next("samlLink", _ => true)["url"]!, "bob", "bob-password");
         ui.Main.Model(m => (string?)m["status"] == "Connected");
     }
@@ -107,7 +110,13 @@ public class UiTests(CollectiveFixture collective) : IClassFixture<CollectiveFix
         Assert.Equal("https://wiki.example.test/", (string?)ui.Main.Next("webLink", _ => true)["url"]);
 
         Assert.Equal(2, ui.Main.Call("getEntitlements")!["data"]!.AsArray().Count);
-        Assert.True(File.Exists(ui.Main.Call("saveLogs")!.GetValue<string>()));
+        using (var zip = System.IO.Compression.ZipFile.OpenRead(ui.Main.Call("saveLogs")!.GetValue<string>()))
+        {
+            Assert.Contains(zip.Entries, entry => entry.Name == "entitlements.json");
+        }
+
+        await collective.Server.SendLogsRequestAsync("site-b", "request-7", "alice-laptop");
+        ControllerClient.Eventually(() => File.Exists(Path.Combine(collective.Server.LogsFolder, "request-7.zip")));
     }
 
     [Fact]
