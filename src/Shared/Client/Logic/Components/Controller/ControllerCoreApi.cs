@@ -298,13 +298,19 @@ public class ControllerCoreApi
             return false;
         }
 
-        using var pinnedChain = new X509Chain();
-        pinnedChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        pinnedChain.ChainPolicy.CustomTrustStore.Add(_caCertificate!);
-        pinnedChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        var valid = pinnedChain.Build(new X509Certificate2(certificate));
+        var valid = IsIssuedBy(certificate, _caCertificate!);
         _caRejected = !valid;
         return valid;
+    }
+
+    /// The certificate's chain ends at the CA (and at no other root).
+    internal static bool IsIssuedBy(X509Certificate certificate, X509Certificate2 caCertificate)
+    {
+        using var pinnedChain = new X509Chain();
+        pinnedChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        pinnedChain.ChainPolicy.CustomTrustStore.Add(caCertificate);
+        pinnedChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return pinnedChain.Build(new X509Certificate2(certificate));
     }
 
     private HttpClient CreateClient(RemoteCertificateValidationCallback validation)

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Tokens;
@@ -91,15 +92,8 @@ public class OidcHandler(IActionCenter actionCenter, OidcProvider provider, ISec
         if (!string.IsNullOrEmpty(controllerCaCertificate))
         {
             var ca = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(controllerCaCertificate));
-            handler.ServerCertificateCustomValidationCallback = (_, certificate, chain, errors) =>
-            {
-                if (errors == System.Net.Security.SslPolicyErrors.None) return true;
-                if (certificate == null || chain == null) return false;
-                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                chain.ChainPolicy.CustomTrustStore.Add(ca);
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                return chain.Build(certificate);
-            };
+            handler.ServerCertificateCustomValidationCallback = (_, certificate, _, errors) =>
+                errors == System.Net.Security.SslPolicyErrors.None || (certificate != null && ControllerCoreApi.IsIssuedBy(certificate, ca));
         }
 
         return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };

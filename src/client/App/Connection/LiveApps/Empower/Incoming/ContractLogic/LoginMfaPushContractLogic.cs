@@ -1,15 +1,5 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui.Interfaces;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class LoginMfaPushContractLogic(EmptyContract contract) : EmpowerContractLogic<EmptyContract>(contract)
-{
-    protected override object? Process(EmptyContract contract, StatusProvider statusProvider, IActionCenter? actionCenter)
-    {
-        Pending<OtpLoginAction>(statusProvider).SubmitInput();
-        return null;
-    }
-}
+public class LoginMfaPushContractLogic(EmptyContract contract) : LoginMfaFido2ContractLogic(contract);

@@ -1,15 +1,5 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui.Interfaces;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class RespondRenewCertificateContractLogic(RespondGenericContract contract) : EmpowerContractLogic<RespondGenericContract>(contract)
-{
-    protected override object? Process(RespondGenericContract contract, StatusProvider statusProvider, IActionCenter? actionCenter)
-    {
-        Find<EnterPasswordAction>(statusProvider, contract.Id).RespondWithCertificate(null);
-        return null;
-    }
-}
+public class RespondRenewCertificateContractLogic(RespondGenericContract contract) : RespondEnterPasswordCertificateContractLogic(contract);
