@@ -1,4 +1,4 @@
-// Stand-in for the product's Controller (and, later, its Gateways), written from what the client's callers
+// Stand-in for the product's Controller and its Gateways, written from what the client's callers
 // need; it is not a real product component. This file: the stand-in's own configuration (a JSON file).
 using System.Text.Json;
 using System.Text.Json.Nodes;

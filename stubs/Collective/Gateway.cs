@@ -1,4 +1,4 @@
-// Stand-in for the product's Controller (and, later, its Gateways), written from what the client's callers
+// Stand-in for the product's Controller and its Gateways, written from what the client's callers
 // need; it is not a real product component. This file: the Gateways' listeners, what they record and what tests
 // push through them.
 using System.Collections.Concurrent;
@@ -10,22 +10,18 @@ using System.Text.Json.Nodes;
 namespace Collective;
 
 /// One TLS connection to a Gateway, as recorded for tests (an immutable snapshot).
-public sealed record GatewaySession(int Id, string SiteId, string GatewayName, string ClientCertificateSubject)
+public sealed record GatewaySession(int Id, string SiteId, string GatewayName)
 {
     public bool Open { get; init; } = true;
     public DateTimeOffset OpenedAt { get; init; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset? ClosedAt { get; init; }
     /// "username" of the claims token of the last successful login.
     public string? Username { get; init; }
     /// A login succeeded and neither session-removed nor a disconnect came after it.
     public bool LoggedIn { get; init; }
     public GatewayTokenRequest? LastLogin { get; init; }
     public GatewayTokenRequest? LastUpdateTokens { get; init; }
-    /// "sites" of the last unreachable-sites request; null until one came.
-    public IReadOnlyList<string>? UnreachableSites { get; init; }
     /// The methods of the JSON-RPC requests and notifications the client sent, in order.
     public IReadOnlyList<string> Methods { get; init; } = [];
-    public int Pongs { get; init; }
 }
 
 /// A login or update-tokens request as sent: the ids ("jti") of the tokens (null when the field was null or the token
@@ -41,14 +37,10 @@ public sealed partial class CollectiveServer
     private readonly ConcurrentDictionary<string, byte> _revokedTokenIds = new();
     private readonly CancellationTokenSource _gatewayStop = new();
     private TaskCompletionSource _gatewayChanged = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private int _refusedHandshakes;
     private int _nextSessionId;
 
     /// When true, every Gateway refuses the client certificate (the TLS handshake fails).
     public bool RefuseClientCertificates { get; set; }
-
-    /// Handshakes that failed: no or a refused client certificate, or another TLS error.
-    public int RefusedHandshakes => Volatile.Read(ref _refusedHandshakes);
 
     /// Every connection since start, open or closed, oldest first.
     public IReadOnlyList<GatewaySession> Sessions
@@ -96,10 +88,6 @@ public sealed partial class CollectiveServer
     public Task<int> SendToSiteAsync(string siteId, string method, object? parameters) =>
         SendAsync(c => c.Gateway.SiteId == siteId, method, parameters);
 
-    /// The same to every open connection of the Gateway(s) of that name.
-    public Task<int> SendToGatewayAsync(string gatewayName, string method, object? parameters) =>
-        SendAsync(c => c.Gateway.Name == gatewayName, method, parameters);
-
     /// actions: objects of {type, message, actionIdentifier, claimSuffix, providerId}.
     public Task<int> SendRemedyActionsOneOfAsync(string siteId, string groupId, string displayName, IEnumerable<object> actions) =>
         SendToSiteAsync(siteId, "remedy-actions-one-of", new { groupId, displayName, actions });
@@ -137,14 +125,6 @@ public sealed partial class CollectiveServer
     /// From now on a login/update-tokens with a token of this id ("jti") is answered with code 8 (claims) or 7.
     public void RevokeToken(string tokenId) => _revokedTokenIds[tokenId] = 0;
 
-    /// Sends PING (subtype 2) to every open connection of the site; the client answers PONG (counted in Pongs).
-    public async Task<int> PingAsync(string siteId)
-    {
-        var packet = GatewayConnection.Packet(GatewayConnection.Ping, "ping"u8);
-        var sent = await Task.WhenAll(OpenConnections(c => c.Gateway.SiteId == siteId).Select(c => c.SendAsync(packet)));
-        return sent.Count(ok => ok);
-    }
-
     /// Closes the TLS connections of the site (the client has to reconnect); the number closed.
     public int DisconnectSite(string siteId)
     {
@@ -178,7 +158,6 @@ public sealed partial class CollectiveServer
 
     internal void HandshakeRefused(GatewayConnection connection)
     {
-        Interlocked.Increment(ref _refusedHandshakes);
         lock (_gatewayLock)
         {
             _gatewayConnections.Remove(connection);

@@ -1,4 +1,4 @@
-// Stand-in for the product's Controller (and, later, its Gateways), written from what the client's callers
+// Stand-in for the product's Controller and its Gateways, written from what the client's callers
 // need; it is not a real product component. This file: one client's TLS connection to a Gateway: control packets
 // and the JSON-RPC control channel, as the client speaks them.
 using System.Buffers.Binary;
@@ -17,7 +17,7 @@ namespace Collective;
 internal sealed class GatewayConnection(CollectiveServer server, GatewayEndpoint gateway, TcpClient tcp)
 {
     // Control packet: [0xFA][subtype][u16 BE payload length][payload].
-    public const byte Ready = 0, Ping = 2, Pong = 3, Routes = 5, JsonRpc = 7, Fragment = 8;
+    public const byte Ready = 0, Routes = 5, JsonRpc = 7, Fragment = 8;
     private const byte Control = 0xFA, Uncompressed = 0, Zlib = 2;
 
     // JSON-RPC error codes of the control channel.
@@ -138,7 +138,7 @@ internal sealed class GatewayConnection(CollectiveServer server, GatewayEndpoint
                 _writeLock.Release();
             }
 
-            Update(session => session with { Open = false, LoggedIn = false, ClosedAt = DateTimeOffset.UtcNow }, clearTokens: true);
+            Update(session => session with { Open = false, LoggedIn = false }, clearTokens: true);
         }
     }
 
@@ -165,10 +165,9 @@ internal sealed class GatewayConnection(CollectiveServer server, GatewayEndpoint
             return false;
         }
 
-        var subject = ssl.RemoteCertificate?.Subject ?? "";
         lock (_lock)
         {
-            _session = new GatewaySession(server.NextSessionId(), gateway.SiteId, gateway.Name, subject);
+            _session = new GatewaySession(server.NextSessionId(), gateway.SiteId, gateway.Name);
         }
 
         server.GatewayChanged();
@@ -192,9 +191,6 @@ internal sealed class GatewayConnection(CollectiveServer server, GatewayEndpoint
             await ssl.ReadExactlyAsync(payload, stop);
             switch (header[1])
             {
-                case Pong:
-                    Update(session => session with { Pongs = session.Pongs + 1 });
-                    break;
                 case JsonRpc when payload.Length >= 2:
                     await HandleJsonAsync(payload[0], payload.AsSpan(1).ToArray());
                     break;
@@ -354,13 +350,11 @@ internal sealed class GatewayConnection(CollectiveServer server, GatewayEndpoint
 
     private RpcError? UnreachableSites(JsonObject? parameters)
     {
-        if (parameters?["sites"] is not JsonArray sites)
+        if (parameters?["sites"] is not JsonArray)
         {
             return (InvalidMessage, "params.sites must be an array");
         }
 
-        var names = sites.Select(site => Jwt.Text(site) ?? site?.ToJsonString() ?? "").ToList();
-        Update(session => session with { UnreachableSites = names });
         return null;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the product's Controller (and, later, its Gateways), written from what the client's callers
+// Stand-in for the product's Controller and its Gateways, written from what the client's callers
 // need; it is not a real product component. This file: the plain sign-in page of an external (Saml/Oidc)
 // identity provider, and the Oidc refresh-token exchange.
 using System.Collections.Concurrent;
@@ -13,7 +13,7 @@ internal sealed record OidcTokenRequest(string? RefreshToken);
 
 /// GET /sign-in/{providerId} (query redirect_uri, state) shows a form; its POST answers 302 to redirect_uri with the
 /// query token, state (Saml) or id_token, refresh_token, state (Oidc). POST /oidc/token {"refreshToken"} gives
-/// {"idToken", "refreshToken", "username"} and forgets the old refresh token.
+/// {"idToken", "refreshToken"} and forgets the old refresh token.
 internal sealed class SignInPage(CollectiveServer server)
 {
     public const int IdentityTokenLifetimeSeconds = 300;
@@ -86,7 +86,6 @@ internal sealed class SignInPage(CollectiveServer server)
         {
             idToken = IdentityToken(owner.Username, owner.ProviderId),
             refreshToken = NewRefreshToken(owner.Username, owner.ProviderId),
-            username = owner.Username,
         });
     }
 

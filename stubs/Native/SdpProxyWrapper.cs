@@ -154,26 +154,6 @@ public static class SdpProxyWrapper
             Volatile.Write(ref gateway.State, Gateway.Removed);
     });
 
-    /// For tests: the tables as lines ("route 1 10.0.0.0/8", "excluded-route 1 …", "dns-server …",
-    /// "dns-search-domain …", "dns-rewriter main=… specific=…"); empty for an unknown instance.
-    public static IReadOnlyList<string> GetTables(nint p)
-    {
-        var lines = new List<string>();
-        With(p, x =>
-        {
-            foreach (var (id, gateway) in x.Gateways.OrderBy(g => g.Key))
-            {
-                lines.AddRange(gateway.Routes.Select(r => $"route {id} {r}"));
-                lines.AddRange(gateway.ExcludedRoutes.Select(r => $"excluded-route {id} {r}"));
-            }
-            lines.AddRange(x.DnsServers.Select(s => $"dns-server {s}"));
-            lines.AddRange(x.DnsSearchDomains.Select(d => $"dns-search-domain {d}"));
-            if (x.DnsRewriterMain != "" || x.DnsRewriterSpecific != "")
-                lines.Add($"dns-rewriter main={x.DnsRewriterMain} specific={x.DnsRewriterSpecific}");
-        });
-        return lines;
-    }
-
     private static void ReadTunnel(Instance x, long id, Gateway gateway, VpnCtrlCallback ctrl, nint ctrlParam,
         VpnCloseCallback close, nint closeParam)
     {

@@ -12,7 +12,6 @@ namespace Shared.Client.App.Platform;
 public class DeviceScriptHandler : IDeviceScriptHandler
 {
     private const UnixFileMode OwnerOnly = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
-    private const string TempSuffix = ".tmp";
     private readonly string _scriptsFolder;
 
     public DeviceScriptHandler(string scriptsFolder)
@@ -26,8 +25,7 @@ public class DeviceScriptHandler : IDeviceScriptHandler
         var toDownload = new Dictionary<string, string>();
         foreach (var checksum in checksums)
         {
-            var path = ScriptPath(checksum.Name);
-            if (path == null) continue;
+            var path = Path.Combine(_scriptsFolder, checksum.Name);
             if (File.Exists(path) && IsChecksum(SHA256.HashData(File.ReadAllBytes(path)), checksum.Checksum))
                 found[checksum.Name] = path;
             else
@@ -43,8 +41,7 @@ public class DeviceScriptHandler : IDeviceScriptHandler
         Directory.CreateDirectory(_scriptsFolder, OwnerOnly);
         foreach (var file in files)
         {
-            var path = ScriptPath(file.Name);
-            if (path == null) continue;
+            var path = Path.Combine(_scriptsFolder, file.Name);
             byte[] bytes;
             try
             {
@@ -62,10 +59,8 @@ public class DeviceScriptHandler : IDeviceScriptHandler
                 continue;
             }
 
-            var tempPath = path + TempSuffix;
-            await File.WriteAllBytesAsync(tempPath, bytes).ConfigureAwait(false);
-            File.SetUnixFileMode(tempPath, OwnerOnly);
-            File.Move(tempPath, path, overwrite: true);
+            await File.WriteAllBytesAsync(path, bytes).ConfigureAwait(false);
+            File.SetUnixFileMode(path, OwnerOnly);
             Log.Info($"Device script '{file.Name}' saved.");
         }
     }
@@ -106,30 +101,10 @@ public class DeviceScriptHandler : IDeviceScriptHandler
         }
     }
 
-    /// Only the temporary files of interrupted saves are left behind.
+    /// The scripts are written in place, so an update leaves nothing behind to remove.
     public void CleanUp()
     {
-        if (!Directory.Exists(_scriptsFolder)) return;
-        foreach (var file in Directory.EnumerateFiles(_scriptsFolder, "*" + TempSuffix))
-        {
-            try
-            {
-                File.Delete(file);
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-            {
-                Log.Warn($"Unable to delete '{file}': {e.Message}");
-            }
-        }
-    }
-
-    /// Keeps every script inside the folder; null for a name that is no file name.
-    private string? ScriptPath(string name)
-    {
-        if (name is not ("" or "." or "..") && Path.GetFileName(name) == name)
-            return Path.Combine(_scriptsFolder, name);
-        Log.Warn($"Device script name '{name}' is not a plain file name; it is ignored.");
-        return null;
+        Log.Debug($"Device scripts in '{_scriptsFolder}': nothing to clean up.");
     }
 
     private static bool IsChecksum(byte[] hash, string checksum) =>

@@ -133,17 +133,14 @@ public class SecureStorage : ISecureStorage
         }
     }
 
-    /// Writes a new owner-only file and moves it over the old one; called under the lock.
+    /// Writes the owner-only file; called under the lock.
     private void Save()
     {
-        var tempPath = _path + ".tmp";
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = OwnerReadWrite };
-            using (var writer = new StreamWriter(tempPath, options)) writer.Write(_store.ToJson());
-            File.SetUnixFileMode(tempPath, OwnerReadWrite);
-            File.Move(tempPath, _path, overwrite: true);
+            File.WriteAllText(_path, _store.ToJson());
+            File.SetUnixFileMode(_path, OwnerReadWrite);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {

@@ -33,8 +33,6 @@ public class SessionCollection(Setup.Setup setup)
 
     public bool HasQueuedSessionSelections() => !_selections.IsEmpty;
 
-    public void QueueSessionAddition(Profile profile) => _additions.Enqueue(profile);
-
     public void QueueSessionSelection(Profile? profile)
     {
         if (profile != null) _selections.Enqueue(profile);

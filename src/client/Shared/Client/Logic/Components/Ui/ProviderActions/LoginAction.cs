@@ -30,13 +30,6 @@ public abstract class LoginAction : ProcessingAction, ILoginAction
         OnUserInput?.Invoke();
     }
 
-    /// The user went back to the profile's sign-in choice.
-    public void BackToLogin()
-    {
-        GoToLogin = true;
-        OnUserInput?.Invoke();
-    }
-
     public void CancelInput()
     {
         Processing = false;
