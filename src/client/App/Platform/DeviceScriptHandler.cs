@@ -13,6 +13,7 @@ public class DeviceScriptHandler : IDeviceScriptHandler
 {
     private const UnixFileMode OwnerOnly = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
     private readonly string _scriptsFolder;
+    private HashSet<string> _listed = new();
 
     public DeviceScriptHandler(string scriptsFolder)
     {
@@ -22,6 +23,7 @@ public class DeviceScriptHandler : IDeviceScriptHandler
     public Dictionary<string, string> CheckScripts(List<DeviceScriptChecksumContract> checksums, out Dictionary<string, string>? found)
     {
         found = new Dictionary<string, string>();
+        _listed = checksums.Select(checksum => checksum.Name).ToHashSet();
         var toDownload = new Dictionary<string, string>();
         foreach (var checksum in checksums)
         {
@@ -101,10 +103,21 @@ public class DeviceScriptHandler : IDeviceScriptHandler
         }
     }
 
-    /// The scripts are written in place, so an update leaves nothing behind to remove.
+    /// Removes the stored scripts that the last check no longer lists.
     public void CleanUp()
     {
-        Log.Debug($"Device scripts in '{_scriptsFolder}': nothing to clean up.");
+        if (!Directory.Exists(_scriptsFolder)) return;
+        foreach (var file in Directory.EnumerateFiles(_scriptsFolder).Where(file => !_listed.Contains(Path.GetFileName(file))))
+        {
+            try
+            {
+                File.Delete(file);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Log.Warn($"Unable to delete '{file}': {e.Message}");
+            }
+        }
     }
 
     private static bool IsChecksum(byte[] hash, string checksum) =>
