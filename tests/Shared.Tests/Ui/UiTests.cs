@@ -128,7 +128,9 @@ public class UiTests(CollectiveFixture collective) : IClassFixture<CollectiveFix
 
         using (var other = ui.Connect())
         {
-            Assert.NotNull(other.Call("setProfile", "anything")!["code"]);
+            var refused = other.Call("setAutoStart", true)!;
+            Assert.Equal(-10, (int)refused["code"]!);
+            Assert.Equal("API can only be called from main connection", (string?)refused["message"]);
         }
 
         ui.Main.Call("suspend");

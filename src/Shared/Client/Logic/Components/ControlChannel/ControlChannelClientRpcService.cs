@@ -171,14 +171,14 @@ namespace Shared.Client.Logic.Components.ControlChannel
             }
             catch (NotImplementedException)
             {
-                throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000, null);
+                throw new LocalRpcException("Log collection is not supported on this Client.") { ErrorCode = -33000 };
             }
 #pragma warning disable CA1031
             catch (Exception e)
 #pragma warning restore CA1031
             {
                 Log.Error("Failed to collect logs. " + e);
-                throw new RemoteInvocationException("Failed to collect logs. " + e.Message, (int)JsonRpcErrorCode.InvocationError, null);
+                throw new LocalRpcException("Failed to collect logs. " + e.Message) { ErrorCode = (int)JsonRpcErrorCode.InvocationError };
             }
         }
 
@@ -196,7 +196,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             }
 
             Log.Warn("Failed to convert control channel contract.");
-            throw new RemoteInvocationException("Invalid request", (int)JsonRpcErrorCode.InvalidRequest, null);
+            throw new LocalRpcException("Invalid request") { ErrorCode = (int)JsonRpcErrorCode.InvalidRequest };
         }
     }
 

@@ -656,7 +656,7 @@ public class EmpowerRpcService
         if (!_isWeb)
             return;
         Log.Warn("Web Client attempted an API that is not allowed.");
-        throw new RemoteInvocationException("Not allowed", -10, null);
+        throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
     }
     
     /// <summary>
@@ -671,7 +671,7 @@ public class EmpowerRpcService
 
 
         Log.Warn("API requires main connection");
-        throw new RemoteInvocationException("API can only be called from main connection", -10, null);
+        throw new LocalRpcException("API can only be called from main connection") { ErrorCode = -10 };
     }
 
     private readonly StatusProvider _statusProvider;
