@@ -10,7 +10,7 @@ public static class SiteConfigToDeploy
     {
         return new VpnDeployment
         {
-            Sites = siteConfig.Sites.Select(site => new VpnSite
+            Sites = siteConfig.Sites.Where(site => site.Gateways.Count > 0).Select(site => new VpnSite
             {
                 Name = site.Name,
                 Ip4 = site.AllocatedIpv4,

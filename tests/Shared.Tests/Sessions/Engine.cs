@@ -40,12 +40,12 @@ public sealed class Engine : IDisposable, IClientIdleLogic
 
     public T Pending<T>() where T : class => ControllerClient.Pending<T>(Status.GetPendingConsumerActions);
 
-    public void SignIn(string username, string password)
+    public void SignIn(string username, string password, ConnectionStatus until = ConnectionStatus.Connected)
     {
         var form = Pending<AuthenticationLoginAction>();
         (form.Username, form.Password) = (username, password);
         form.SubmitInput();
-        Until(ConnectionStatus.Connected);
+        Until(until);
     }
 
     public void Until(ConnectionStatus status) => ControllerClient.Eventually(() => Status.ConnectionStatus == status);

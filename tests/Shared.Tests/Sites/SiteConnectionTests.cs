@@ -1,6 +1,8 @@
 using Collective;
 using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Tests.Sessions;
 using Xunit;
 
 namespace Shared.Tests.Sites;
@@ -30,6 +32,24 @@ public class SiteConnectionTests(CollectiveFixture collective) : IClassFixture<C
         finally
         {
             Server.RefuseClientCertificates = false;
+        }
+    }
+
+    [Fact]
+    public async Task ASiteWithoutAGatewayStaysDisconnectedWhileTheOthersConnect()
+    {
+        Server.Config.Sites.Add(new Collective.SiteConfig { Id = "site-c", Name = "Site C", Routes = ["10.3.0.0/16"] });
+        try
+        {
+            using var engine = new Engine();
+            await engine.LogicFactory.SetupLogic.AddProfileAsync(collective.ProfileUrl("office"), false);
+            engine.SignIn("alice", "alice-password", ConnectionStatus.Updating);
+            ControllerClient.Eventually(() => engine.Status.SessionDetailsHandler.SessionDetails is var details &&
+                details.Sites.Count(site => site.State == SiteState.Connected) == 2 && details.UnreachableSites.SequenceEqual(["Site C"]));
+        }
+        finally
+        {
+            Server.Config.Sites.RemoveAll(site => site.Id == "site-c");
         }
     }
 }
