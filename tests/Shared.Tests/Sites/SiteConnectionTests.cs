@@ -1,6 +1,12 @@
+using System.Text;
+using System.Text.Json;
 using Collective;
+using Shared.Base.Stream;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Tests.Sessions;
 using Xunit;
@@ -51,5 +57,23 @@ public class SiteConnectionTests(CollectiveFixture collective) : IClassFixture<C
         {
             Server.Config.Sites.RemoveAll(site => site.Id == "site-c");
         }
+    }
+
+    [Fact]
+    public async Task ControlMessagesQueuedIntoOneWriteEachReachTheDriver()
+    {
+        var driver = new RecordingDriver();
+        var stream = new VpnDriverControlChannel(driver, "Site A").AsStream("control channel");
+        await stream.WriteAsync(Encoding.UTF8.GetBytes("{\"id\":2,\"method\":\"login\"}\n{\"id\":3,\"method\":\"unreachable-sites\"}\n"));
+        Assert.Equal([2, 3], driver.Sent.Select(contract => ((JsonDocument)contract.Message).RootElement.GetProperty("id").GetInt32()));
+    }
+
+    private sealed class RecordingDriver : IVpnDriverControlChannelCommunication
+    {
+        public List<VpnDriverControlChannelMessageContract> Sent { get; } = [];
+        public event ControlChannelMessageReceivedDelegate? OnControlChannelMessageReceived { add { } remove { } }
+        public event ControlChannelErrorReceivedDelegate? OnControlChannelErrorReceived { add { } remove { } }
+        public event ConnectionChangedDelegate? OnConnectionChanged { add { } remove { } }
+        public void SendControlChannelMessage(VpnDriverControlChannelMessageContract contract) => Sent.Add(contract);
     }
 }

@@ -1,10 +1,11 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Shared.Base.Stream.Interfaces;
 
 namespace Shared.Base.Stream;
 
-/// A duplex stream over a text message channel: each message read is followed by a newline, and each write goes
-/// to the channel as it is (StreamJsonRpc's newline handler writes one whole message at a time).
+/// A duplex stream over a text message channel: each message read is followed by a newline, and each message written
+/// goes to the channel on its own (StreamJsonRpc's pipe may hand on several queued messages in one write).
 public class TextMessageStream(ITextMessageCommunication communication, string name) : System.IO.Stream
 {
     private byte[] _pending = [];
@@ -70,13 +71,18 @@ public class TextMessageStream(ITextMessageCommunication communication, string n
         return length;
     }
 
-    public override void Write(byte[] buffer, int offset, int count) => communication.SendMessage(Encoding.UTF8.GetString(buffer, offset, count));
+    public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer, offset, count).GetAwaiter().GetResult();
 
     public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
-        communication.SendMessageAsync(Encoding.UTF8.GetString(buffer, offset, count));
+        WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
 
-    public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) =>
-        new(communication.SendMessageAsync(Encoding.UTF8.GetString(buffer.Span)));
+    public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+    {
+        foreach (var message in Regex.Split(Encoding.UTF8.GetString(buffer.Span), "(?<=\n)").Where(message => message.Length > 0))
+        {
+            await communication.SendMessageAsync(message);
+        }
+    }
 
     public override void Flush()
     {

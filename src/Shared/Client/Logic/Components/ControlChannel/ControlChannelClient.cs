@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Threading;
 using Shared.Base.Exceptions;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
@@ -164,10 +165,10 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
             try
             {
-                using (var cts = CommunicationHelper.GetTimeoutTokenSource())
-                {
-                    return _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token);
-                }
+                var cts = CommunicationHelper.GetTimeoutTokenSource();
+                var task = _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token).WithCancellation(cts.Token);
+                task.ContinueWith(_ => cts.Dispose(), TaskScheduler.Default);
+                return task;
             }
             catch (RpcException e)
             {
