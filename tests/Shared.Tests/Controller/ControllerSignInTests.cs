@@ -1,4 +1,7 @@
+using Shared.Client.App.Platform;
+using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Xunit;
@@ -37,5 +40,34 @@ public class ControllerSignInTests(CollectiveFixture collective) : IClassFixture
         Assert.NotNull(claims["os"]);
         Assert.True((bool)claims["hostsFile"]!);
         Assert.Equal("hello world", (string?)claims["scripted"]);
+    }
+
+    [Fact]
+    public void AFailedDeviceScriptLeavesTheOtherClaims()
+    {
+        using var client = new ControllerClient(scriptsAllowed: true);
+        List<OnDemandClaimContract> onDemandClaims =
+        [
+            new() { ClaimName = "hostsFile", Command = "fileExists", Parameters = new() { ["path"] = "/etc/hosts" } },
+            new() { ClaimName = "missing", Command = "runScript", Parameters = new() { ["name"] = "missing.sh" } }
+        ];
+
+        client.DeviceClaimsHandler.StartDeviceClaimsUpdate(onDemandClaims,
+            [new DeviceScriptChecksumContract { Name = "missing.sh", Checksum = "00" }], _ => []);
+
+        var claims = client.DeviceClaimsHandler.DeviceClaimsToken.Plain;
+        Assert.True((bool)claims["hostsFile"]);
+        Assert.False(claims.ContainsKey("missing"));
+    }
+
+    [Fact]
+    public void AManagedConfigOfCustomClaimsAloneIsKept()
+    {
+        using var client = new ControllerClient();
+        var settings = new SettingsManager(client.DataFolder);
+
+        settings.ProcessManagedAppConfig("{\"department\":\"sales\"}", false);
+
+        Assert.Equal("sales", settings.ManagedAppConfigDeviceClaims()["department"]);
     }
 }

@@ -33,6 +33,21 @@ public class TokenAndProfileRulesTests
         Assert.Equal(2, ((Dictionary<string, object>)second.Plain["reason"]).Count);
     }
 
+    [Fact]
+    public void DeviceClaimsCompareBothWaysAtOnce()
+    {
+        var first = new DeviceClaimsToken();
+        var second = new DeviceClaimsToken();
+        first.AddClaim("os", "Linux");
+        second.AddClaim("os", "Linux");
+
+        var comparisons = new[] { (first, second), (second, first) }
+            .Select(pair => Task.Run(() => Enumerable.Range(0, 100_000).All(_ => pair.Item1.Equals(pair.Item2)))).ToArray();
+
+        Assert.True(Task.WaitAll(comparisons, TimeSpan.FromSeconds(10)), "The comparisons did not finish.");
+        Assert.All(comparisons, comparison => Assert.True(comparison.Result));
+    }
+
     [Theory]
     [InlineData("http://controller.example.test/?fingerprint=" + Fingerprint)]
     [InlineData("https://controller.example.test/?provider=local")]

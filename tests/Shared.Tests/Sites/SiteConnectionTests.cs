@@ -2,13 +2,16 @@ using System.Text;
 using System.Text.Json;
 using Collective;
 using Shared.Base.Stream;
+using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Communication.Rpc.Factory;
 using Shared.Tests.Sessions;
+using StreamJsonRpc;
 using Xunit;
 
 namespace Shared.Tests.Sites;
@@ -66,6 +69,22 @@ public class SiteConnectionTests(CollectiveFixture collective) : IClassFixture<C
         var stream = new VpnDriverControlChannel(driver, "Site A").AsStream("control channel");
         await stream.WriteAsync(Encoding.UTF8.GetBytes("{\"id\":2,\"method\":\"login\"}\n{\"id\":3,\"method\":\"unreachable-sites\"}\n"));
         Assert.Equal([2, 3], driver.Sent.Select(contract => ((JsonDocument)contract.Message).RootElement.GetProperty("id").GetInt32()));
+    }
+
+    [Fact]
+    public void AGatewayAnswerTheClientCannotReadFailsTheRequest()
+    {
+        var (clientSide, gatewaySide) = Nerdbank.Streams.FullDuplexStream.CreatePair();
+        var rpc = new JsonRpc(new NewLineDelimitedMessageHandlerWrapper(clientSide, clientSide, new SystemTextJsonFormatter()));
+        rpc.StartListening();
+        using var client = new ControlChannelClient(rpc, 1, "Site A");
+        var request = client.SendUnreachableSites(["Site C"]);
+
+        var id = JsonDocument.Parse(new StreamReader(gatewaySide).ReadLine()!).RootElement.GetProperty("id").GetInt32();
+        gatewaySide.Write(Encoding.UTF8.GetBytes($"{{\"jsonrpc\":\"2.0\",\"id\":{id},\"result\":\"yes\"}}\n"));
+
+        ControllerClient.Eventually(request.ResultCollected);
+        Assert.Throws<IOException>(() => request.GetResult());
     }
 
     private sealed class RecordingDriver : IVpnDriverControlChannelCommunication

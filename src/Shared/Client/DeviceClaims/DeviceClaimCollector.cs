@@ -259,7 +259,7 @@ public static class DeviceClaimCollector
             }
 
             var managedAppConfig = Serializer.ToObject<Dictionary<string, string>>(provisionedConfig);
-            var controllerUrl = managedAppConfig[ManagedAppConfigControllerUrl];
+            var controllerUrl = managedAppConfig.GetValueOrDefault(ManagedAppConfigControllerUrl);
             if (!string.IsNullOrEmpty(controllerUrl))
             {
                 Log.Info($"Loading managed controller url: {controllerUrl}");

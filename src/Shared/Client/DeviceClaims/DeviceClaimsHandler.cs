@@ -197,7 +197,6 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
                 Log.Warn($"Run script '{scriptName}' has failed. Reason: {exception.InnerException?.Message}");            }
         }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
 
-        tasks.Add(runningScriptTask);
         tasks.Add(resultTask);
 
         return tasks;

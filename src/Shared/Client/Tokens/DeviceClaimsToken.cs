@@ -43,7 +43,8 @@ public class DeviceClaimsToken
     {
         if (obj is not DeviceClaimsToken other) return false;
         if (ReferenceEquals(this, other)) return true;
-        lock (_lock) return _claims.Equals(new ComparableDictionary(other.Plain));
+        var otherClaims = new ComparableDictionary(other.Plain);
+        lock (_lock) return _claims.Equals(otherClaims);
     }
 
     public override int GetHashCode() => Plain.Count;

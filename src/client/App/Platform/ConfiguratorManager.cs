@@ -84,7 +84,11 @@ public class ConfiguratorManager : IConfiguratorManager
     private void Save(System.Action change)
     {
         change();
-        File.WriteAllText(_file, _state.ToJson());
+        using (var writer = new StreamWriter(_file, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }))
+        {
+            writer.Write(_state.ToJson());
+        }
+
         File.SetUnixFileMode(_file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
     }
 

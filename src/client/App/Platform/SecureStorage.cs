@@ -139,7 +139,11 @@ public class SecureStorage : ISecureStorage
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            File.WriteAllText(_path, _store.ToJson());
+            using (var writer = new StreamWriter(_path, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = OwnerReadWrite }))
+            {
+                writer.Write(_store.ToJson());
+            }
+
             File.SetUnixFileMode(_path, OwnerReadWrite);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

@@ -197,7 +197,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 return new IOException();
             }
 
-            return null;
+            return new IOException(e.Message, e);
         }
 
         private Exception ConvertFromErrorCode(ControlChannelErrorCodes code, Exception e)
