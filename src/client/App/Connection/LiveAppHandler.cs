@@ -66,13 +66,13 @@ namespace Shared.Client.App.Connection
 
         private void StartConnectionWorker(EmpowerLiveApp liveApp)
         {
-            liveApp.Start();
             liveApp.OnDisconnect += () =>
             {
                 var connectionType = liveApp.IsMainConnection ? "main connection" : "connection";
                 Log.Info($"UI {connectionType} has disconnected.");
                 TearDownLiveApp(liveApp);
             };
+            liveApp.Start();
         }
 
         private void TearDownLiveApp(EmpowerLiveApp liveApp)
@@ -95,11 +95,11 @@ namespace Shared.Client.App.Connection
             lock (_connections)
             {
                 _mainConnectionAvailable = true;
-            }
 
-            if (_quitOnConnectionLost)
-            {
-                DelayedShutdown();
+                if (_quitOnConnectionLost && !_disposing)
+                {
+                    DelayedShutdown();
+                }
             }
 
             liveApp.Dispose();
@@ -118,6 +118,12 @@ namespace Shared.Client.App.Connection
         public void Dispose(bool killConnections)
         {
             _disposing = true;
+            lock (_connections)
+            {
+                _delayTimer?.Dispose();
+                _delayTimer = null;
+            }
+
             if (killConnections)
             {
                 KillConnections();

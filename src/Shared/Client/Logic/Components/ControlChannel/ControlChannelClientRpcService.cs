@@ -292,8 +292,17 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // let it run in background and response will be emitted when logs are saved and token provider is set with the logs to send.
             _ = System.Threading.Tasks.Task.Run(() =>
             {
-                var file = _logPackageHandler.SaveLogs();
-                _tokenProvider.SendLogs = (_debugName, id, hostname, file);
+                try
+                {
+                    var file = _logPackageHandler.SaveLogs();
+                    _tokenProvider.SendLogs = (_debugName, id, hostname, file);
+                }
+#pragma warning disable CA1031
+                catch (Exception e)
+#pragma warning restore CA1031
+                {
+                    Log.Error("Failed to collect logs. " + e);
+                }
             });
         }
     }

@@ -43,7 +43,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             try
             {
                 using var ts = CommunicationHelper.GetTimeoutTokenSource();
-                _jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(ts.Token);
+                _jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(ts.Token).Wait();
             }
             catch (Exception e) when (e is IOException or TaskCanceledException or AggregateException)
             {
