@@ -361,16 +361,19 @@ namespace Shared.Client.Logic.Components.Controller
 
             try
             {
-                return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
-            }
-            catch (CertificateInvalidException e)
-            {
-                if (!e.CA || !MigrateNextCaCertificate())
+                try
                 {
-                    throw;
+                    return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
                 }
+                catch (CertificateInvalidException e)
+                {
+                    if (!e.CA || !MigrateNextCaCertificate())
+                    {
+                        throw;
+                    }
 
-                return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
+                    return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
+                }
             }
             catch (IOException e)
             {
@@ -632,14 +635,8 @@ namespace Shared.Client.Logic.Components.Controller
 
         public void UploadLogs(string id, string hostname, string zipPath)
         {
-            try
-            {
-                _coreApi.UploadLogs(_tokenProvider.ClaimsToken, zipPath, id, hostname);
-            }
-            finally
-            {
-                File.Delete(zipPath);
-            }
+            _coreApi.UploadLogs(_tokenProvider.ClaimsToken, zipPath, id, hostname);
+            File.Delete(zipPath);
         }
 
         private void MigrateProfilesCaFingerprints(string nextCaCertificate)

@@ -78,9 +78,9 @@ public class ControllerLogic(ControllerApi controllerApi, ITokenProvider tokenPr
 
             if (tokenProvider.SendLogs is { } logs)
             {
-                tokenProvider.SendLogs = null;
                 Log.Info($"Uploading the logs '{logs.Id}' that {logs.DebugName} asked for.");
                 controllerApi.UploadLogs(logs.Id, logs.Hostname, logs.File);
+                tokenProvider.SendLogs = null;
             }
 
             _retryTimer.Reset();

@@ -276,17 +276,19 @@ namespace Shared.Client.Logic.Components.Controller {
             _certificateProvider.CleanLoginTokens();
 
             try {
-                var response = _controllerApi.UpdateClaimsToken(loginData.IdentityProvider);
-                AddPasswordWarningUserActionIfNeeded(loginData, response.PasswordWarning);
-            }
-            catch (CertificateInvalidException e) {
-                // If certificate is invalid and we are not in CA rotation, forward the exception
-                if (!e.CA || !_controllerApi.MigrateNextCaCertificate()) {
-                    throw;
+                try {
+                    var response = _controllerApi.UpdateClaimsToken(loginData.IdentityProvider);
+                    AddPasswordWarningUserActionIfNeeded(loginData, response.PasswordWarning);
                 }
+                catch (CertificateInvalidException e) {
+                    // If certificate is invalid and we are not in CA rotation, forward the exception
+                    if (!e.CA || !_controllerApi.MigrateNextCaCertificate()) {
+                        throw;
+                    }
 
-                var response = _controllerApi.UpdateClaimsToken(loginData.IdentityProvider);
-                AddPasswordWarningUserActionIfNeeded(loginData, response.PasswordWarning);
+                    var response = _controllerApi.UpdateClaimsToken(loginData.IdentityProvider);
+                    AddPasswordWarningUserActionIfNeeded(loginData, response.PasswordWarning);
+                }
             }
             catch (HttpSeeOtherException) {
                 // External authentication method: the redirect is handled by the caller
