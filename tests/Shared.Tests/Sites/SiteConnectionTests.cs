@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Collective;
 using Shared.Base.Stream;
+using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.VpnDriver;
@@ -9,6 +10,7 @@ using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Tests.Sessions;
+using Shared.Utility.Json;
 using Xunit;
 
 namespace Shared.Tests.Sites;
@@ -39,6 +41,27 @@ public class SiteConnectionTests(CollectiveFixture collective) : IClassFixture<C
         {
             Server.RefuseClientCertificates = false;
         }
+    }
+
+    [Fact]
+    public void AGatewayLoginWaitsForTheClaimsToken()
+    {
+        using var session = new SiteSession(collective, "bob", "bob-password");
+        var claimsToken = session.Client.TokenProvider.ClaimsToken;
+        session.Client.TokenProvider.ClaimsToken = null;
+        Until(session, () => session.SiteStatusProvider.Statuses.Count == 2 && session.SiteStatusProvider.Statuses.Values.All(s => s.SiteState == SiteState.Connected));
+        session.Tick();
+        Assert.DoesNotContain(session.SitesLogic.GetSites()!, site => site.State == SiteState.Connected);
+
+        session.Client.TokenProvider.ClaimsToken = claimsToken;
+        Until(session, () => session.AllSitesAre(SiteState.Connected));
+    }
+
+    [Fact]
+    public void AGatewayReadFromJsonKeepsItsValues()
+    {
+        var gateway = new Gateway("gw-a", "127.0.0.1:443", "tls", 100);
+        Assert.Equal(gateway, gateway.ToJson().ToObject<Gateway>());
     }
 
     [Fact]

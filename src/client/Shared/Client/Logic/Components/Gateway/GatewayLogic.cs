@@ -375,7 +375,7 @@ namespace Shared.Client.Logic.Components.Gateway
             {
                 if (!CreateLoginRequest(controlChannelClient, out _loginRequestHandler))
                 {
-                    return Types.ProcessResult.Success;
+                    return Types.ProcessResult.Continue;
                 }
             }
 

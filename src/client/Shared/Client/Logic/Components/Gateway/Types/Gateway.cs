@@ -16,6 +16,7 @@ namespace Shared.Client.Logic.Components.Gateway.Types
         [JsonPropertyName("weight")]
         public int Weight { get; }
 
+        [JsonConstructor]
         public Gateway(string id, string address, string protocol, int weight)
         {
             Id = id;
