@@ -1,6 +1,9 @@
 using System.Text.Json.Nodes;
+using Shared.Client.App.Platform;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.UserAction.Types;
 using Xunit;
 
 namespace Shared.Tests.Sessions;
@@ -26,6 +29,34 @@ public class SessionTests(CollectiveFixture collective) : IClassFixture<Collecti
         {
             collective.Server.Config.ProfileSettings = null;
         }
+    }
+
+    [Fact]
+    public void AProfileConfigurationThatFailsToApplyShowsItsError()
+    {
+        var actionCenter = new ActionCenter(new ShortcutHandler());
+        using var lifeCycle = new UserActionLifeCycleLogic(actionCenter, null!, null!, null!);
+        lifeCycle.Consume(new ProfileConfigurationUpdateConsumable(() => throw new IOException("The disk is full")));
+        var offer = Assert.IsType<ProfileConfigurationUpdateAction>(actionCenter.GetPendingConsumerActions().Single());
+        offer.Respond();
+        ControllerClient.Eventually(() => offer.ErrorMessage != null && !offer.Processing);
+    }
+
+    [Fact]
+    public async Task BeforeSignInTheWebStatusReachesNewSubscribersAndAShortcutThatCannotOpenIsShownAfterIt()
+    {
+        using var engine = new Engine();
+        await engine.LogicFactory.SetupLogic.AddProfileAsync(collective.ProfileUrl("office"), false);
+        engine.Pending<AuthenticationLoginAction>();
+        var webStatusUpdates = 0;
+        engine.Status.OnWebStatusUpdated += () => webStatusUpdates++;
+        engine.Status.PortalIntroductionShown();
+        Assert.True(webStatusUpdates > 0);
+
+        // Nothing opens this link here (no xdg-open), so it is shown as unsupported once signed in.
+        ((ActionCenter)engine.Status.ActionCenter!).Launch("unsupported:wiki", "Wiki");
+        engine.SignIn("alice", "alice-password");
+        Assert.True(engine.Pending<MessageAction>().NotSupported);
     }
 
     [Fact]

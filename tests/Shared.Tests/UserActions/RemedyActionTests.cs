@@ -46,6 +46,25 @@ public class RemedyActionTests(CollectiveFixture collective) : IClassFixture<Col
         otp.Respond("123456");
         ControllerClient.Eventually(() => actionCenter.GetPendingConsumerActions().Count == 0, lifeCycle.Process);
         Assert.NotEqual(signedIn, client.TokenProvider.ClaimsToken!.Info.TokenId);
+
+        // A push remedy is answered without a code.
+        var pushProvider = collective.Server.Config.IdentityProviders.Single(p => p.Name == "push").Id;
+        lifeCycle.Consume(new RemedyOtp("Approve?", new RemedyProperties("push", pushProvider, "Push"), "push-1", null), properties);
+        lifeCycle.Process();
+        ((OtpAction)actionCenter.GetUserActionFromId("push-1")).Respond(null);
+        ControllerClient.Eventually(() => actionCenter.GetPendingConsumerActions().Count == 0, lifeCycle.Process);
+
+        // Answering one action of a group stops the running one-time password request of the same group.
+        signedIn = client.TokenProvider.ClaimsToken!.Info.TokenId;
+        lifeCycle.Consume(new RemedyDisplayMessage("Read this", "message-2", "group-2"), properties);
+        lifeCycle.Consume(new RemedyOtp("Code?", new RemedyProperties("mfa", Guid.NewGuid(), "MFA"), "otp-2", "group-2"), properties);
+        lifeCycle.Process();
+        var grouped = (OtpAction)actionCenter.GetUserActionFromId("otp-2");
+        grouped.Respond("123456");
+        ((MessageAction)actionCenter.GetUserActionFromId("message-2")).Respond();
+        lifeCycle.Process();
+        ControllerClient.Eventually(() => !grouped.Processing);
+        Assert.Equal(signedIn, client.TokenProvider.ClaimsToken!.Info.TokenId);
     }
 
     [Fact]

@@ -234,9 +234,11 @@ namespace Shared.Client.Logic.Components.Session
             _logoutErrorMessage = null;
             _controllerLogic?.Dispose();
             _loginLogic?.Dispose();
+            _userActionLifeCycleLogic?.Dispose();
             _sitesLogic?.Dispose();
             _siteStatusProvider?.Dispose();
             _vpnDriverLogic?.Dispose();
+            _clientAppLogic?.Dispose();
             Log.Debug("Dispose finished");
         }
 
@@ -474,7 +476,7 @@ namespace Shared.Client.Logic.Components.Session
         {
             if (!succeeded)
             {
-                _userActionLifeCycleLogic.Consume(new UnsupportedShortcutConsumable(source));
+                AddConsumable(new UnsupportedShortcutConsumable(source));
             }
         }
         private void HandleSessionDetailsUpdated()

@@ -128,7 +128,7 @@ namespace Shared.Client.Logic.Components.Ui
 
             if (SessionDetailsHandler != null)
             {
-                SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+                SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             }
 
             if (sessionLogic == null)
@@ -137,7 +137,7 @@ namespace Shared.Client.Logic.Components.Ui
                 return;
             }
 
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             OnWebStatusUpdated?.Invoke();
             Log.Debug("Session has been updated");
             sessionLogic.ActionCenter.OnPendingConsumerActionsUpdated += NotifyOnPendingConsumerActionsUpdated;
@@ -386,6 +386,8 @@ namespace Shared.Client.Logic.Components.Ui
                 handler?.GetInvocationList().FirstOrDefault()?.DynamicInvoke(url, null);
             }
         }
+
+        private void NotifyOnWebStatusUpdated() => OnWebStatusUpdated?.Invoke();
 
         private void NotifyOnSendWeblink(string url)
         {

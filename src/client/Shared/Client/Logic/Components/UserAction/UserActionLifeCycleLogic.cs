@@ -153,6 +153,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionP
         // The Action Center drops the whole group: its other answers are no longer asked for.
         foreach (var sibling in _actions.Keys.Where(other => other.GroupIds.Intersect(action.GroupIds).Any()).ToList())
         {
+            (sibling as OtpAction)?.StopTask();
             _actions.Remove(sibling);
         }
 

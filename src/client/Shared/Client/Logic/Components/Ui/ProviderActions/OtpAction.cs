@@ -16,10 +16,10 @@ public class OtpAction(RemedyOtp remedy, IRemedyActionHandler remedyActionHandle
 
     public bool Push => _seed is PushOtp;
 
-    /// Answers with the code; a push seed needs no code.
+    /// Answers with the code; a push or security-key seed, or one not yet known, needs no code.
     public void Respond(string? otp)
     {
-        if (!Push && Refuse(otp)) return;
+        if (_seed is not (null or PushOtp or FIDO2Otp) && Refuse(otp)) return;
         _cancellation = new CancellationTokenSource();
         var cancellation = _cancellation;
         RespondWith(() =>

@@ -37,7 +37,15 @@ public abstract class UserAction : ProcessingAction, IUserAction
         SubmitWithProcessing();
         Task.Run(() =>
         {
-            ErrorMessage = work();
+            try
+            {
+                ErrorMessage = work();
+            }
+            catch (Exception e)
+            {
+                ErrorMessage = new ErrorMessage(e.Message);
+            }
+
             if (ErrorMessage == null)
             {
                 Complete();
