@@ -42,12 +42,13 @@ public class BusinessLogic : IStateLogic, IDisposable
     public void Dispose()
     {
         Debug.Log.Debug("Begin dispose");
-        _sessionCollectionLogic.Dispose();
         Shutdown();
+        _sessionCollectionLogic.Dispose();
 
         _statusProvider.OnReady -= HandleOnReady;
         _statusProvider.OnCleanUpState -= HandleOnCleanUpState;
         _statusProvider.OnShutdown -= HandleOnShutdown;
+        _setupLogic.OnSetupWillBeUpdated -= HandleOnSetupWillBeUpdated;
             
         Debug.Log.Debug("Dispose completed");
     }

@@ -22,6 +22,7 @@ public class SessionCollectionLogic : IDisposable
     private readonly SessionCollection _sessionCollection;
     private readonly IClientIdleLogic _idleLogic;
     private CancellationTokenSource _profileSelectionCts;
+    private readonly object _profileSelectionLock = new();
 
     public event Action OnSendCurrentState;
 
@@ -37,7 +38,7 @@ public class SessionCollectionLogic : IDisposable
 
     public void AbortProfileSelection()
     {
-        _profileSelectionCts?.Cancel();
+        lock (_profileSelectionLock) _profileSelectionCts?.Cancel();
     }
 
     public bool ProfileSelectionOngoing => _profileSelectionCts?.IsCancellationRequested == false || _sessionCollection.HasQueuedSessionSelections();
@@ -113,8 +114,11 @@ public class SessionCollectionLogic : IDisposable
         }
         finally
         {
-            _profileSelectionCts.Dispose();
-            _profileSelectionCts = null;
+            lock (_profileSelectionLock)
+            {
+                _profileSelectionCts.Dispose();
+                _profileSelectionCts = null;
+            }
             if (CurrentSessionLogic?.Profile.ExtractedId != null)
             {
                 OnProfileSelected?.Invoke(CurrentSessionLogic.Profile.ExtractedId);

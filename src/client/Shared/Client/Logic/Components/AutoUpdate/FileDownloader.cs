@@ -61,7 +61,7 @@ public class FileDownloader
                 // Wait for head response so we can cancel this download if the ETag is the same
                 using HttpResponseMessage headResponse =
                     await Client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url));
-                if (_lastETag.Equals(headResponse.Headers.ETag))
+                if (_lastETag.Equals(headResponse.Headers.ETag) && File.Exists(filePath))
                 {
                     Log.Info($"File with same ETag already exists. Skip download but re-trigger update logic.");
 
@@ -154,7 +154,6 @@ public class FileDownloader
             return;
         }
 
-        _downloading = true;
         string savePath = _downloadDestinationPath;
         DirectoryInfo parentDir = Directory.GetParent(savePath);
         if (parentDir is null)
@@ -181,6 +180,7 @@ public class FileDownloader
 
         savePath = Path.Combine(savePath, fileName);
         Log.Info($"Starting package download to '{savePath}' from '{url}'.");
+        _downloading = true;
         DownloadFile(url, savePath, forceUpdate);
     }
 

@@ -56,6 +56,7 @@ public abstract class VersionUpdateLogic : IVersionUpdateLogic
             {
             }
 
+            UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
             return;
         }
 
@@ -65,8 +66,10 @@ public abstract class VersionUpdateLogic : IVersionUpdateLogic
         {
             OnDownloadComplete(actualFilePath);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Log.Error($"Preparing the downloaded installer failed. {e.Message}");
+            UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
             return;
         }
 

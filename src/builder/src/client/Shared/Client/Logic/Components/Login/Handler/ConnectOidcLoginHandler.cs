@@ -50,12 +50,12 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected override void DefaultActionData(ExternalLoginAction action)
         {
+            action.Provider = _provider.Name;
             try
             {
                 OidcRefreshToken oidcRefreshToken =
                     OidcRefreshToken.CreateFromJson(_secureStorage.FetchOidcRefreshToken(_provider.Name));
                 action.Username = oidcRefreshToken?.Username;
-                action.Provider = _provider.Name;
                 _provider.RefreshToken = oidcRefreshToken?.RefreshToken;
             }
             catch (FormatException)
@@ -256,6 +256,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             _providerHandler?.CleanUp();
             _providerHandler = null;
+            _switchUser = false;
         }
 
         private bool ValidateLogin(ExternalLoginAction action)

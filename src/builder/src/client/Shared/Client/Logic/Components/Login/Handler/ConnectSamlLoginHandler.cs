@@ -104,6 +104,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 action.ErrorMessage = new ErrorMessage(DisplayMessages.ControllerConnectionError);
                 if (AutoLoginOngoing)
                 {
+                    HandleExceptionsThatCanBeRetried(action);
                     throw new IOErrorMessageException(action.ErrorMessage.Message);
                 }
             }
