@@ -22,7 +22,7 @@ public static class SiteConfigToDeploy
                 Gateways = site.Gateways.Select(gateway =>
                 {
                     var separator = gateway.Address.LastIndexOf(':');
-                    var hasPort = separator > 0 && int.TryParse(gateway.Address[(separator + 1)..], out _);
+                    var hasPort = separator > 0 && (gateway.Address.IndexOf(':') == separator || gateway.Address[separator - 1] == ']') && int.TryParse(gateway.Address[(separator + 1)..], out _);
                     return new VpnGateway
                     {
                         Id = gateway.Id,

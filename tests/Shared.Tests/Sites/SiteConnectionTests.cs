@@ -1,14 +1,21 @@
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Collective;
 using Shared.Base.Stream;
+using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Proxy;
 using Shared.Tests.Sessions;
+using Shared.Utility.Json;
+using Shared.Utility.Url;
+using Shared.Vpn;
 using Xunit;
 
 namespace Shared.Tests.Sites;
@@ -68,12 +75,63 @@ public class SiteConnectionTests(CollectiveFixture collective) : IClassFixture<C
         Assert.Equal([2, 3], driver.Sent.Select(contract => ((JsonDocument)contract.Message).RootElement.GetProperty("id").GetInt32()));
     }
 
+    [Fact]
+    public void AReadWaitsForTheNextControlMessage()
+    {
+        var driver = new RecordingDriver();
+        var read = Task.Run(new VpnDriverControlChannel(driver, "Site A").ReadMessage);
+        Thread.Sleep(200);
+        driver.Receive("Site A", JsonNode.Parse("{\"id\":1}")!);
+        Assert.Equal("{\"id\":1}", read.Result);
+    }
+
+    [Fact]
+    public void ADeploymentWithoutSitesReturnsAndAMessageToNoSiteIsAnError()
+    {
+        var device = new ProxyVpnDevice();
+        Assert.True(Task.Run(() => device.Deploy(new VpnDeployment().ToJson(), "", "")).Wait(TimeSpan.FromSeconds(5)));
+
+        string? failed = null;
+        device.OnControlChannelErrorReceived += siteId => failed = siteId;
+        device.SendToServer(new VpnDriverControlChannelMessageContract { SiteId = "Site A", Message = JsonDocument.Parse("{\"id\":1}") });
+        Assert.Equal("Site A", failed);
+    }
+
+    [Fact]
+    public void AControlMessageInFragmentsReachesTheDevice()
+    {
+        var device = new ProxyVpnDevice();
+        object? received = null;
+        device.OnControlChannelMessageReceived += (_, message) => received = message;
+        var site = new VpnProxySite(new VpnSite { Name = "Site A" }, device);
+        var json = Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"method\":\"send-logs\"}");
+        foreach (var (start, length) in new[] { (0, 20), (20, json.Length - 20) })
+        {
+            byte[] packet = [250, 8, 0, (byte)(6 + length), 7, 0, 0, 0, 0, (byte)(json.Length - start - length), .. json.AsSpan(start, length)];
+            site.HandleControlPacket(packet, packet.Length, true);
+        }
+        Assert.Equal("send-logs", (string?)((JsonNode?)received)?["method"]);
+    }
+
+    [Fact]
+    public void AGatewayAtABareIpv6AddressKeepsItsHostAndTheDefaultPort()
+    {
+        var site = new Site("Site A", "A", null, "fd00::10", [new Gateway("gw-a", "fd00::1", "tls", 1)], false, [], [], null);
+        var gateway = SiteConfigToDeploy.ConvertToVpnDeployment(new Client.Logic.Components.Sites.Types.SiteConfig { Sites = [site] }).Sites[0].Gateways[0];
+        Assert.Equal(("fd00::1", 443), (gateway.Hostname, gateway.Port));
+    }
+
+    [Fact]
+    public void AGatewayHostThatDoesNotResolveThrowsSocketException() =>
+        Assert.Throws<SocketException>(() => DNSLookup.Resolve("gateway.invalid", 10, out _));
+
     private sealed class RecordingDriver : IVpnDriverControlChannelCommunication
     {
         public List<VpnDriverControlChannelMessageContract> Sent { get; } = [];
-        public event ControlChannelMessageReceivedDelegate? OnControlChannelMessageReceived { add { } remove { } }
+        public event ControlChannelMessageReceivedDelegate? OnControlChannelMessageReceived;
         public event ControlChannelErrorReceivedDelegate? OnControlChannelErrorReceived { add { } remove { } }
         public event ConnectionChangedDelegate? OnConnectionChanged { add { } remove { } }
         public void SendControlChannelMessage(VpnDriverControlChannelMessageContract contract) => Sent.Add(contract);
+        public void Receive(string siteId, object message) => OnControlChannelMessageReceived?.Invoke(siteId, message);
     }
 }

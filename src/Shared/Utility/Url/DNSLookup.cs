@@ -8,11 +8,11 @@ public static class DNSLookup
     public static void Resolve(string host, int timeoutSeconds, out IPHostEntry hostEntry)
     {
         var lookup = Dns.GetHostEntryAsync(host);
-        if (!lookup.Wait(TimeSpan.FromSeconds(timeoutSeconds)))
+        if (Task.WaitAny([lookup], TimeSpan.FromSeconds(timeoutSeconds)) == -1)
         {
             throw new IOException($"Looking up '{host}' timed out after {timeoutSeconds} s.");
         }
 
-        hostEntry = lookup.Result;
+        hostEntry = lookup.GetAwaiter().GetResult();
     }
 }

@@ -470,7 +470,7 @@ namespace Shared.Proxy
                         break;
                     }
                     var totalLen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                    var thisLen = (uint)(payloadLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    var thisLen = (uint)(payloadLen - CTRL_FRAGMENT_HDR_SIZE);
                     if (fragmentPacketPos == 0)
                     {
                         fragmentSubtype = packet[4];
@@ -571,7 +571,7 @@ namespace Shared.Proxy
 
             // Remove routes that disappeared (including short lived ones)
             foreach (var route in targetList)
-                if (!routes.Exists(x => x.Equals(route)))
+                if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
                     Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was removed, removing from SdpProxy"));
                     if (excluded)
@@ -642,7 +642,7 @@ namespace Shared.Proxy
                     msg3[2] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     msg3[3] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     msg3[4] = VpnSubTypeJsonRpc;
-                    msg3[5] = ZlibCompression;
+                    msg3[5] = msg2[4];
                     var bytesLeft = len - pos_fragment - chunk;
                     msg3[6] = (byte)((bytesLeft >> 24) & 0xFF);
                     msg3[7] = (byte)((bytesLeft >> 16) & 0xFF);

@@ -73,7 +73,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             try
             {
                 var task = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
-                return task.Result;
+                return task.AsTask().GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {
@@ -134,6 +134,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             try
             {
+                _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+                _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+                _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
                 _cancellationTokenSource.Cancel();
                 _incomingMessages.Writer.Complete();
             }

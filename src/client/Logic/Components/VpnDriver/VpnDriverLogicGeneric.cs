@@ -61,6 +61,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             _vpnDriver.OnConnectionChanged -= VpnDriverOnConnectionChanged;
             _vpnDriver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
             _siteStatusProvider.OnSiteConfigUpdated -= HandleOnSiteConfigUpdated;
+            Log.OnLogLevelChanged -= HandleLogLevelChanged;
 
             Log.Info(_debugName.CreateCallerLog("Closing connection."));
             _vpnDriver.Close();
@@ -159,10 +160,10 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 }
             }
 
-            if (_updatedSites != null)
+            lock (_siteStatusProvider)
             {
                 // Process statuses from driver
-                lock (_siteStatusProvider)
+                if (_updatedSites != null)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Applying site updates from the driver."));
                     _siteStatusProvider.Sites = _updatedSites;
@@ -259,10 +260,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
             }
             if (!connected)
             {
-                _updatedSites = null;
-
                 lock (_siteStatusProvider)
                 {
+                    _updatedSites = null;
                     _siteStatusProvider.SetAllSitesDisconnected();
                 }
             }

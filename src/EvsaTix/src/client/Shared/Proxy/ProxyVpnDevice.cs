@@ -28,6 +28,7 @@ namespace Shared.Proxy
         private string _enforcePacScript = string.Empty;
         private bool _proxyRunning = false;
         private bool _keepConnecting = true;
+        private int _connectingSites;
         private static IProxyAutoConfig? _proxyAutoConfig;
 
         private string? _jsonDeployment;
@@ -268,11 +269,13 @@ namespace Shared.Proxy
         {
             string messageAsString = Regex.Replace(Serializer.ToJson(contract), @"""(claimsToken|entitlementToken|untrustedClaimsToken)""[^""]*""[^""]*""", @"""$1"":""*""");
             var sent = false;
-            lock (_vpnDeployment!.Sites)
+            lock (_vpnProxySites)
             {
-                var site = _vpnProxySites[contract.SiteId];
-                Log.Debug($"SendToServer / {site.Name} : {messageAsString}");
-                sent = site.SendTo(Serializer.ToJson(contract.Message));
+                if (_vpnProxySites.TryGetValue(contract.SiteId, out var site))
+                {
+                    Log.Debug($"SendToServer / {site.Name} : {messageAsString}");
+                    sent = site.SendTo(Serializer.ToJson(contract.Message));
+                }
             }
             if (!sent)
             {
@@ -332,7 +335,7 @@ namespace Shared.Proxy
                 _ip4 = null;
                 _ip6 = null;
                 _keepConnecting = false;
-                lock (lastDeployment?.Sites!)
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     foreach (var site in lastDeployment?.Sites ?? [])
@@ -350,6 +353,7 @@ namespace Shared.Proxy
                             }
                         }
                     }
+                    _vpnProxySites.Clear();
                 }
 
                 MarkAllSitesDown();
@@ -357,7 +361,6 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
                 }
 
                 if (lastDeployment.ProxyAutoConfigUrlPersist && !string.IsNullOrEmpty(lastDeployment.ProxyAutoConfigUrl))
@@ -423,7 +426,15 @@ namespace Shared.Proxy
             if (_vpnProxySites.Count > 0)
             {
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    foreach (var sp in _vpnProxySites.Values)
+                    {
+                        sp.Logout();
+                        sp.CloseTunnel(false);
+                    }
+                    _vpnProxySites.Clear();
+                }
             }
 
             foreach (var site in _vpnDeployment.Sites)
@@ -447,7 +458,7 @@ namespace Shared.Proxy
                     empty = (_vpnProxySites.Count == 0);
                 }
                 Thread.Sleep(500);
-            } while (empty);
+            } while (empty && _connectingSites > 0);
 
             bool hasDnsSearchDomain = false;
             List<string> mainDns = [];
@@ -569,7 +580,8 @@ namespace Shared.Proxy
                 site.CloseTunnel(true);
                 Log.Info("Reconnecting to Site: '" + site.Name + "'");
             }
-            Thread connect = new(() => ConnectSite(site))
+            Interlocked.Increment(ref _connectingSites);
+            Thread connect = new(() => { ConnectSite(site); Interlocked.Decrement(ref _connectingSites); })
             {
                 IsBackground = true
             };
@@ -698,7 +710,7 @@ namespace Shared.Proxy
             _proxyRunning = true;
             if (_proxyPtr != IntPtr.Zero && SdpProxyWrapper.sdp_proxy_run(_proxyPtr) != 0)
             {
-                throw new ApplicationException("SdpProxy Aborted!");
+                Log.Error(_debugName.CreateCallerLog("SdpProxy Aborted!"));
             }
             _proxyRunning = false;
         }
