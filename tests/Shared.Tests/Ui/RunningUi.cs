@@ -17,8 +17,14 @@ public sealed class RunningUi : IDisposable
         var logicFactory = Program.CreateLogicFactory(DataFolder, ClientType.Engine, out _, out _);
         _app = new UiApp(logicFactory, new UnixSocketServerCommunicationFactory(), DataFolder);
         _thread = LongThread.Run(_app.Run, "UI app");
-        ControllerClient.Eventually(() => File.Exists(SocketPath));
-        Main = Connect();
+        // The socket's file appears before the engine listens on it.
+        UiConnection? main = null;
+        ControllerClient.Eventually(() =>
+        {
+            try { main = Connect(); return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        });
+        Main = main!;
         Main.Call("ready", false, null);
     }
 
