@@ -2,8 +2,6 @@
 // the driver's JSON-RPC on a Unix domain socket and hands the tunnel work to the engine's own ProxyVpnDevice; it is
 // not a real product component. Left out: the TUN device, routing tables and DNS of a real driver.
 using System.Net.Sockets;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
@@ -76,7 +74,6 @@ public sealed class VpnDriverServer : IDisposable
             _server = server;
             var formatter = new SystemTextJsonFormatter();
             formatter.JsonSerializerOptions.IncludeFields = true;
-            formatter.JsonSerializerOptions.Converters.Add(new GatewayConverter());
             _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, formatter), this);
             _device.OnSiteStatusChanged += (sites, ip4, ip6) => Notify("status", new Dictionary<string, SiteStatus>(sites.Statuses), ip4, ip6);
             _device.OnControlChannelMessageReceived += (siteId, message) => Notify("send-to", "staticid", siteId, message);
@@ -135,19 +132,5 @@ public sealed class VpnDriverServer : IDisposable
         public void Dispose() => _rpc.Dispose();
 
         private void Notify(string method, params object?[] arguments) => _ = _rpc.NotifyAsync(method, arguments);
-    }
-
-    /// The engine's Gateway is an immutable struct that System.Text.Json cannot fill by itself.
-    private sealed class GatewayConverter : JsonConverter<Gateway>
-    {
-        public override Gateway Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-        {
-            var json = JsonElement.ParseValue(ref reader);
-            return new Gateway(json.GetProperty("id").GetString()!, json.GetProperty("address").GetString()!,
-                json.GetProperty("protocol").GetString()!, json.GetProperty("weight").GetInt32());
-        }
-
-        public override void Write(Utf8JsonWriter writer, Gateway value, JsonSerializerOptions options) =>
-            JsonSerializer.Serialize(writer, new { id = value.Id, address = value.Address, protocol = value.Protocol, weight = value.Weight });
     }
 }
