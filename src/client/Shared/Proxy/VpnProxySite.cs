@@ -601,21 +601,21 @@ namespace Shared.Proxy
         {
             byte[] sndbuf = Encoding.UTF8.GetBytes(msg);
             var len = sndbuf.Length;
-            var msg2 = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + len];
+            var packet = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + len];
 
-            msg2[0] = VpnTypeCtrl;
-            msg2[1] = VpnSubTypeJsonRpc;
-            msg2[4] = Uncompressed;
-            Buffer.BlockCopy(sndbuf, 0, msg2, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, len);
+            packet[0] = VpnTypeCtrl;
+            packet[1] = VpnSubTypeJsonRpc;
+            packet[4] = Uncompressed;
+            Buffer.BlockCopy(sndbuf, 0, packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, len);
 
             if (len > 100)
             {
                 // Try compressing.
-                var compressed = SslWrapper.shim_pack(ZlibCompression, sndbuf, len, msg2, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, len);
+                var compressed = SslWrapper.shim_pack(ZlibCompression, sndbuf, len, packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, len);
                 if (compressed > 0)
                 {
                     len = compressed;
-                    msg2[4] = ZlibCompression;
+                    packet[4] = ZlibCompression;
                 }
             }
             len++;
@@ -631,25 +631,25 @@ namespace Shared.Proxy
                 retval = true;
                 int pos_fragment = 0;
                 len--;
-                var msg3 = new byte[MAX_PACKET_SIZE];
+                var fragment = new byte[MAX_PACKET_SIZE];
                 while (pos_fragment < len)
                 {
-                    msg3[0] = VpnTypeCtrl;
-                    msg3[1] = VpnSubTypeFragment;
+                    fragment[0] = VpnTypeCtrl;
+                    fragment[1] = VpnSubTypeFragment;
                     var chunk = len - pos_fragment;
                     if (chunk > MAX_FRAGMENT_DATA_LEN)
                         chunk = MAX_FRAGMENT_DATA_LEN;
-                    msg3[2] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) / 256);
-                    msg3[3] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) % 256);
-                    msg3[4] = VpnSubTypeJsonRpc;
-                    msg3[5] = msg2[4];
+                    fragment[2] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                    fragment[3] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) % 256);
+                    fragment[4] = VpnSubTypeJsonRpc;
+                    fragment[5] = packet[4];
                     var bytesLeft = len - pos_fragment - chunk;
-                    msg3[6] = (byte)((bytesLeft >> 24) & 0xFF);
-                    msg3[7] = (byte)((bytesLeft >> 16) & 0xFF);
-                    msg3[8] = (byte)((bytesLeft >> 8) & 0xFF);
-                    msg3[9] = (byte)(bytesLeft & 0xFF);
-                    Array.Copy(msg2, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + pos_fragment, msg3, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, chunk);
-                    var rc = SslWrapper.shim_write(_tunnel, msg3, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + chunk);
+                    fragment[6] = (byte)((bytesLeft >> 24) & 0xFF);
+                    fragment[7] = (byte)((bytesLeft >> 16) & 0xFF);
+                    fragment[8] = (byte)((bytesLeft >> 8) & 0xFF);
+                    fragment[9] = (byte)(bytesLeft & 0xFF);
+                    Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + pos_fragment, fragment, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, chunk);
+                    var rc = SslWrapper.shim_write(_tunnel, fragment, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + chunk);
                     if (rc != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + chunk)
                     {
                         retval = false;
@@ -661,9 +661,9 @@ namespace Shared.Proxy
             }
             else
             {
-                msg2[2] = (byte)(len / 256);
-                msg2[3] = (byte)(len % 256);
-                var rc = SslWrapper.shim_write(_tunnel, msg2, CTRL_MSG_HDR_SIZE + len);
+                packet[2] = (byte)(len / 256);
+                packet[3] = (byte)(len % 256);
+                var rc = SslWrapper.shim_write(_tunnel, packet, CTRL_MSG_HDR_SIZE + len);
                 retval = rc == CTRL_MSG_HDR_SIZE + len;
             }
 
