@@ -620,9 +620,9 @@ namespace Shared.Proxy
             len++;
 
             bool retval = false;
-            if (len + 4 > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
+            if (len + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
             {
-                Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {len + 4}"));
+                Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {len + CTRL_MSG_HDR_SIZE}"));
                 return retval;
             }
             else if (len > (1 << 16) - 1)
