@@ -614,33 +614,33 @@ namespace Shared.Proxy
                     }
 
                     Log.Info("Registering routes for '" + site.Name + "'");
-                    foreach (string routeIp4 in site.Routes)
+                    foreach (string route in site.Routes)
                     {
-                        var spl = routeIp4.Split('/');
+                        var spl = route.Split('/');
                         if (((spl[0].IndexOf(':') == -1) && (site.Ip4 != null)) || ((spl[0].IndexOf(':') != -1) && (site.Ip6 != null)))
                         {
-                            AddSiteRoute(site.ProxySiteId, routeIp4);
-                            Log.Debug("Site '" + site.Name + "' Static route: " + routeIp4);
+                            AddSiteRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Static route: " + route);
                         }
                     }
 
-                    foreach (string routeIp4 in site.ExcludedRoutes)
+                    foreach (string route in site.ExcludedRoutes)
                     {
-                        var spl = routeIp4.Split('/');
+                        var spl = route.Split('/');
                         if (((spl[0].IndexOf(':') == -1) && (site.Ip4 != null)) || ((spl[0].IndexOf(':') != -1) && (site.Ip6 != null)))
                         {
-                            AddSiteExcludedRoute(site.ProxySiteId, routeIp4);
-                            Log.Debug("Site '" + site.Name + "' Excluded route: " + routeIp4);
+                            AddSiteExcludedRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Excluded route: " + route);
                         }
                     }
 
-                    foreach (string routeIp4 in site.DynamicRoutes)
+                    foreach (string route in site.DynamicRoutes)
                     {
-                        var spl = routeIp4.Split('/');
+                        var spl = route.Split('/');
                         if (((spl[0].IndexOf(':') == -1) && (site.Ip4 != null)) || ((spl[0].IndexOf(':') != -1) && (site.Ip6 != null)))
                         {
-                            AddSiteRoute(site.ProxySiteId, routeIp4);
-                            Log.Debug("Site '" + site.Name + "' Dynamic route: " + routeIp4);
+                            AddSiteRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Dynamic route: " + route);
                         }
                     }
 
@@ -665,42 +665,42 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var spl = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var spl = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, spl[0], spl[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var spl = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var spl = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, spl[0], spl[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var spl = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var spl = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, spl[0], spl[1], siteId);
             }
         }
 
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var spl = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var spl = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, spl[0], spl[1], siteId);
             }
         }
