@@ -216,9 +216,7 @@ namespace Shared.Proxy
                 var statuses = SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode);
                 foreach (var s in statuses)
                 {
-                    var key = s.Key;
-                    var siteStatus = s.Value;
-                    _sites.Statuses[key] = siteStatus;
+                    _sites.Statuses[s.Key] = s.Value;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4!, _ip6!);
             }
