@@ -184,7 +184,7 @@ public static class SdpProxyWrapper
         close(id, closeParam);
     }
 
-    // Reads one packet (g4 §2.1-2.2); its length, or 0 with the reason once the tunnel is closed or unreadable.
+    // Reads one packet; its length, or 0 with the reason once the tunnel is closed or unreadable.
     private static int ReadPacket(Stream stream, byte[] packet, out string reason)
     {
         try
