@@ -187,9 +187,9 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 return ConvertFromErrorCode((ControlChannelErrorCodes)re.RpcError.Code, re);
             }
 
-            if (e is RemoteInvocationException re1)
+            if (e is RemoteInvocationException remoteException)
             {
-                return ConvertFromErrorCode((ControlChannelErrorCodes)re1.ErrorCode, re1);
+                return ConvertFromErrorCode((ControlChannelErrorCodes)remoteException.ErrorCode, remoteException);
             }
 
             if (e is ConnectionLostException)
