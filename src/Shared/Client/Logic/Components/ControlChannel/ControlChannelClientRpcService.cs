@@ -282,8 +282,8 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 return;
             }
 
-            var token = entitlement.SiteInfo;
-            _clientAppSource.ClientApps = ClientApps.ClientAppParser.ParseSiteApps(token.Name, token.ShortName, appsContract);
+            var siteInfo = entitlement.SiteInfo;
+            _clientAppSource.ClientApps = ClientApps.ClientAppParser.ParseSiteApps(siteInfo.Name, siteInfo.ShortName, appsContract);
         }
 
         public void HandleSendLogs(string id, string hostname)
