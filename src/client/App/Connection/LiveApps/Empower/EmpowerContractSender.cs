@@ -28,14 +28,14 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             SendContract("storedSettings", storedSettingsContract);
         }
 
-        public void SendWeblink(WeblinkContract clientActionDataContract)
+        public void SendWeblink(WeblinkContract weblinkContract)
         {
-            SendContract("webLink", clientActionDataContract);
+            SendContract("webLink", weblinkContract);
         }
 
-        public void SendSamlLink(WeblinkContract clientActionDataContract)
+        public void SendSamlLink(WeblinkContract weblinkContract)
         {
-            SendContract("samlLink", clientActionDataContract);
+            SendContract("samlLink", weblinkContract);
         }
 
         private void SendContract(string method, object contract)
