@@ -214,22 +214,22 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
         Func<IEnumerable<string?>, List<DeviceScriptFileContract>>? downloadFunction)
     {
         Task? downloadDeviceScriptsTask = null;
-        Dictionary<string, string>? activeDeviceScripts = _deviceScriptHandler.CheckScripts(deviceScriptChecksums, out Dictionary<string,string>? foundDeviceScripts);
+        Dictionary<string, string>? scriptsToDownload = _deviceScriptHandler.CheckScripts(deviceScriptChecksums, out Dictionary<string,string>? foundDeviceScripts);
         
-        if (downloadFunction != null && activeDeviceScripts.Count > 0)
+        if (downloadFunction != null && scriptsToDownload.Count > 0)
         {
             // Tries to download the scripts in a separate thread
-            Log.Info("Downloading device scripts: " + activeDeviceScripts.Keys.ToArrayString());
-            downloadDeviceScriptsTask = CreateDownloadScriptsTaskAsync(activeDeviceScripts, downloadFunction);
+            Log.Info("Downloading device scripts: " + scriptsToDownload.Keys.ToArrayString());
+            downloadDeviceScriptsTask = CreateDownloadScriptsTaskAsync(scriptsToDownload, downloadFunction);
         }
 
         var deviceScripts = new Dictionary<string, Task<string>>();
         foreach (var deviceScript in deviceScriptChecksums)
         {
             // Device Script needs to be downloaded
-            if (activeDeviceScripts.ContainsKey(deviceScript.Name) && downloadDeviceScriptsTask != null)
+            if (scriptsToDownload.ContainsKey(deviceScript.Name) && downloadDeviceScriptsTask != null)
             {
-                deviceScripts.Add(deviceScript.Name, downloadDeviceScriptsTask.ContinueWith(task => activeDeviceScripts[deviceScript.Name], CancellationToken.None, TaskContinuationOptions.NotOnFaulted, TaskScheduler.Default));
+                deviceScripts.Add(deviceScript.Name, downloadDeviceScriptsTask.ContinueWith(task => scriptsToDownload[deviceScript.Name], CancellationToken.None, TaskContinuationOptions.NotOnFaulted, TaskScheduler.Default));
             }
             // Add the found scripts
             else if (foundDeviceScripts != null && foundDeviceScripts.ContainsKey(deviceScript.Name))
