@@ -170,8 +170,7 @@ public static class DeviceClaimCollector
             Log.Warn($"Unable to get client IPs for device claims: {e.GetMessage()}");
         }
 
-        var uniqueIpAddresses = new ComparableList(clientIpAddresses.Distinct().ToList());
-        return uniqueIpAddresses;
+        return new ComparableList(clientIpAddresses.Distinct().ToList());
     }
 
     public static ComparableList GetMacAddresses()

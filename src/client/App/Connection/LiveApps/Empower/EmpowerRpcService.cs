@@ -606,8 +606,7 @@ public class EmpowerRpcService
     public string saveLogs(string? a = null)
     {
         Log.Debug("saveLogs");
-        var logfilePath = _statusProvider.SaveLogs();
-        return logfilePath;
+        return _statusProvider.SaveLogs();
     }
     
     // Request entitlement information has changed for current user
