@@ -157,7 +157,7 @@ namespace Shared.Client.Logic.Components.Controller {
                 throw new ErrorMessageException(DisplayMessages.InvalidCertificateError);
             }
             catch (HttpException e) {
-                if ((int)e.StatusCode < (int)HttpStatusCode.InternalServerError) {
+                if (e.StatusCode < (int)HttpStatusCode.InternalServerError) {
                     Log.Error($"Request to controller '{_controllerUrl}' during provider name retrieval has been rejected with {e.StatusCode}.");
                     throw new ErrorMessageException(DisplayMessages.NotAController);
                 }
@@ -183,7 +183,7 @@ namespace Shared.Client.Logic.Components.Controller {
                 return IdentityProvider.CreateDefaultProviderFromContract(providerName);
             }
             catch (HttpException e) {
-                if ((int)e.StatusCode < (int)HttpStatusCode.InternalServerError) {
+                if (e.StatusCode < (int)HttpStatusCode.InternalServerError) {
                     Log.Error($"Request to controller '{_controllerUrl}' during provider name retrieval has been rejected with {e.StatusCode}.");
                     throw new ErrorMessageException(DisplayMessages.NotAController);
                 }
