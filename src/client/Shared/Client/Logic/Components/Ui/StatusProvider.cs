@@ -98,7 +98,7 @@ namespace Shared.Client.Logic.Components.Ui
         public string HelpUrl => CurrentSessionLogic?.HelpUrl;
         public SessionDetailsHandler SessionDetailsHandler => CurrentSessionLogic?.SessionDetailsHandler ?? _sessionDetailsHandlerDefault;
 
-        public ConnectionStatus ConnectionStatus => (ConnectionStatus?)CurrentSessionLogic?.ConnectionStatus ?? ConnectionStatus.Idle;
+        public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? ConnectionStatus.Idle;
         public bool Suspended => CurrentSessionLogic?.IsSuspended ?? false;
         public string CurrentCollective => CurrentSessionLogic?.Profile.CaFingerprint;
         public IReadOnlyList<string> ProfilesControlledByAdminCollectives {
