@@ -17,8 +17,7 @@ public class ControllerUrl {
     public override string ToString() => Url.ToString();
 
     public override int GetHashCode() {
-        var hashCode = Url != null ? Url.ToString().GetStableHashCode() : 0;
-        return hashCode;
+        return Url != null ? Url.ToString().GetStableHashCode() : 0;
     }
 
     public bool Equals(ControllerUrl? other) {
