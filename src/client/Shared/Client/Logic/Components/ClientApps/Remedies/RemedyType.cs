@@ -13,9 +13,9 @@ public class RemedyType
 
     public static RemedyType Otp => new("OtpAuthentication");
 
-    public static RemedyType Password => new("Reason");
+    public static RemedyType Password => new("PasswordAuthentication");
 
-    public static RemedyType Reason => new("PasswordAuthentication");
+    public static RemedyType Reason => new("Reason");
 
     private static RemedyType Unknown => new("Unknown");
 
