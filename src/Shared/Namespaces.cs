@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import and that hold nothing of their own yet.
+// Namespaces that files import and that hold nothing of their own yet.
 namespace Shared.Web { }
 namespace Shared.Client.Ssl { }
 namespace Shared.TransferObjects.Beans { }
