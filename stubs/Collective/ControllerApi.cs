@@ -63,7 +63,7 @@ internal sealed class ControllerApi(CollectiveServer server)
         bearer.MapPost("/certificate", IssueCertificate);
     }
 
-    /// Middleware: the (B) calls need a claims token this server signed and that has not expired.
+    /// Middleware: the calls of the bearer group need a claims token this server signed and that has not expired.
     public async Task CheckClaimsToken(HttpContext context, RequestDelegate next)
     {
         if (context.GetEndpoint()?.Metadata.Contains(RequiresClaimsToken) == true)
